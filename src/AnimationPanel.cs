@@ -97,7 +97,7 @@ public sealed class AnimationPanel : Grid
   private static readonly HandleItem[] HandleTypes =
   [
     new(HandleType.Free, "Free"),
-    new(HandleType.Aligned, "Aligned"),
+    new(HandleType.LockedAngle, "Aligned"),
     new(HandleType.Vector, "Vector"),
     new(HandleType.Automatic, "Automatic"),
     new(HandleType.AutoClamped, "Auto Clamped")
@@ -293,7 +293,7 @@ public sealed class AnimationPanel : Grid
       {
         if (handles.SelectedItem is not HandleItem item) return;
         // Free and Aligned start from where the handles currently resolve to
-        if (item.Value is HandleType.Free or HandleType.Aligned && CurrentChannel is { } channel)
+        if (item.Value is HandleType.Free or HandleType.LockedAngle && CurrentChannel is { } channel)
         {
           // Copying the resolved positions into the stored handles means switching from an
           // automatic type to Free or Aligned leaves the curve's shape unchanged at first, instead

@@ -103,7 +103,7 @@ public partial class MainWindow
                 });
             }
             else
-                _service.SetViewport(viewportSize.Width, viewportSize.Height, showStatus: true);
+                _service.SetViewport(viewportSize.Width, viewportSize.Height, fillViewport: true);
         };
 
         // ---- Export settings: presets, aspect link, background ----
@@ -301,7 +301,9 @@ public partial class MainWindow
         // ---- Document metadata + toolbar quick actions ----
         TitleBox.TextChanged += (_, _) =>
         {
-            if (_syncingUi || _service.Current is not { } fractal) return;
+            // TextChanged arrives after the write that PushStateToUi makes under the flag, so
+            // that echo is told apart by the text matching the document's title.
+            if (_syncingUi || _service.Current is not { } fractal || TitleBox.Text == fractal.Title) return;
             var title = TitleBox.Text ?? "";
             _service.Post(_ => fractal.Title = title);
             // The window title prefers the file name and falls back to the document title while
@@ -335,10 +337,10 @@ public partial class MainWindow
         WireShortcuts();
         WireCameraSliders();
         BtnAnimateCamera.Click += (_, _) => AnimateCamera();
-        NavLeft.Click += (_, _) => vl(-1, 0);
-        NavRight.Click += (_, _) => vl(1, 0);
-        NavUp.Click += (_, _) => vl(0, -1);
-        NavDown.Click += (_, _) => vl(0, 1);
+        NavLeft.Click += (_, _) => Orbit(-1, 0);
+        NavRight.Click += (_, _) => Orbit(1, 0);
+        NavUp.Click += (_, _) => Orbit(0, -1);
+        NavDown.Click += (_, _) => Orbit(0, 1);
         NavIn.Click += (_, _) => CameraChange(c => c.Translate(new System.Numerics.Vector3(0, 0, 0.25f)));
         NavOut.Click += (_, _) => CameraChange(c => c.Translate(new System.Numerics.Vector3(0, 0, -0.25f)));
         NavHome.Click += (_, _) => ResetCamera();
@@ -471,7 +473,7 @@ public partial class MainWindow
             if (e.Property == BoundsProperty && _service.Current != null)
             {
                 var s = ViewportPixelSize();
-                _service.SetViewport(s.Width, s.Height, showStatus: FinalRenderMode.IsChecked != true);
+                _service.SetViewport(s.Width, s.Height, fillViewport: FinalRenderMode.IsChecked != true);
             }
         };
     }

@@ -71,12 +71,12 @@ public partial class MainWindow : Window
         CameraChange(c => c.Projection = type);
         var ifs = _service.Current;
         if (ifs is null) return;
-        // Cylinder frames a 90 degree view with output width by half the width; sphere uses a
-        // square width by width frame, e.g. 1920 by 960 versus 1920 by 1920.
-        if (type == ProjectionType.Cylinder)
+        // Spherical frames a 90 degree view with output width by half the width; azimuthal
+        // equidistant uses a square width by width frame, e.g. 1920 by 960 versus 1920 by 1920.
+        if (type == ProjectionType.Spherical)
             ApplyProjectionFraming(ifs, 90.0, ifs.ImageResolution.Width,
                 ifs.ImageResolution.Width / 2);
-        else if (type == ProjectionType.Sphere)
+        else if (type == ProjectionType.AzimuthalEquidistant)
             ApplyProjectionFraming(ifs, 90.0, ifs.ImageResolution.Width,
                 ifs.ImageResolution.Width);
     }

@@ -221,26 +221,26 @@ public partial class MainWindow : Window
     private void WireShortcuts()
     {
         // The flag lets a shortcut fire even while a text field has focus.
-        Bind("Ctrl+N", NewFractal, true);
+        AddShortcut("Ctrl+N", NewFractal, true);
         // Each action is wrapped in a lambda, so any value it returns is discarded.
-        Bind("Ctrl+O", () => OpenFractal(), true);
-        Bind("Ctrl+S", () => SaveFractal(), true);
-        Bind("Ctrl+Shift+S", () => SaveFractalAs(), true);
-        Bind("Ctrl+R", GenerateRandom, true);
-        Bind("Ctrl+Shift+C", () => ExportToClipboard(), false);
-        Bind("Ctrl+Shift+E", () => Export(".exr"), true);
-        Bind("Ctrl+E", () => Export(".png"), true);
+        AddShortcut("Ctrl+O", () => OpenFractal(), true);
+        AddShortcut("Ctrl+S", () => SaveFractal(), true);
+        AddShortcut("Ctrl+Shift+S", () => SaveFractalAs(), true);
+        AddShortcut("Ctrl+R", GenerateRandom, true);
+        AddShortcut("Ctrl+Shift+C", () => ExportToClipboard(), false);
+        AddShortcut("Ctrl+Shift+E", () => Export(".exr"), true);
+        AddShortcut("Ctrl+E", () => Export(".png"), true);
         // Ctrl+A yields to text fields, so select-all still works while typing.
-        Bind("Ctrl+A", () => ExportClip(), false);
-        Bind("Ctrl+Shift+A", () => ExportVideo(), false);
+        AddShortcut("Ctrl+A", () => ExportClip(), false);
+        AddShortcut("Ctrl+Shift+A", () => ExportVideo(), false);
         // Copy and paste yield to text fields, so clipboard keys keep their usual meaning while
         // editing text.
-        Bind("Ctrl+C", () => CopyParamsToClipboard(), false);
-        Bind("Ctrl+V", () => PasteParamsFromClipboard(), false);
-        Bind("F1", () => Dialogs.OpenUrl("https://wiki.example/IFSRenderer/wiki"), true);
-        Bind("Pause", ToggleRendering, true);
-        Bind("Ctrl+Z", Undo, true);
-        Bind("Ctrl+Y", Redo, true);
+        AddShortcut("Ctrl+C", () => CopyParamsToClipboard(), false);
+        AddShortcut("Ctrl+V", () => PasteParamsFromClipboard(), false);
+        AddShortcut("F1", () => Dialogs.OpenUrl("https://wiki.example/IFSRenderer/wiki"), true);
+        AddShortcut("Pause", ToggleRendering, true);
+        AddShortcut("Ctrl+Z", Undo, true);
+        AddShortcut("Ctrl+Y", Redo, true);
         // One tunneling handler for all of them, so there is exactly one place a key can be swallowed.
         AddHandler(KeyDownEvent, (_, e) =>
         {
@@ -436,7 +436,7 @@ public partial class MainWindow : Window
             Increment = 0.01,
             AnimationPath = Ip("StartWeight"),
             ValueWillChange = Snapshot,
-            ValueChanged = v => UpdateSelectedIterator(i => i.StartWeight = v),
+            ValueChanged = v => IteratorChange(i => i.StartWeight = v),
         };
         ItWeight.SliderSettings = new ValueSliderSettings
         {
@@ -447,7 +447,7 @@ public partial class MainWindow : Window
             Increment = 0.01,
             AnimationPath = Ip("BaseWeight"),
             ValueWillChange = Snapshot,
-            ValueChanged = v => UpdateSelectedIterator(i => i.BaseWeight = v),
+            ValueChanged = v => IteratorChange(i => i.BaseWeight = v),
         };
         ItOpacity.SliderSettings = new ValueSliderSettings
         {
@@ -459,7 +459,7 @@ public partial class MainWindow : Window
             Increment = 0.01,
             AnimationPath = Ip("Opacity"),
             ValueWillChange = Snapshot,
-            ValueChanged = v => UpdateSelectedIterator(i => i.Opacity = v),
+            ValueChanged = v => IteratorChange(i => i.Opacity = v),
         };
         ItColorIndex.SliderSettings = new ValueSliderSettings
         {
@@ -471,7 +471,7 @@ public partial class MainWindow : Window
             Increment = 0.01,
             AnimationPath = Ip("ColorIndex"),
             ValueWillChange = Snapshot,
-            ValueChanged = v => UpdateSelectedIterator(i => i.ColorIndex = v),
+            ValueChanged = v => IteratorChange(i => i.ColorIndex = v),
         };
         ItColorSpeed.SliderSettings = new ValueSliderSettings
         {
@@ -481,7 +481,7 @@ public partial class MainWindow : Window
             Increment = 0.01,
             AnimationPath = Ip("ColorSpeed"),
             ValueWillChange = Snapshot,
-            ValueChanged = v => UpdateSelectedIterator(i => i.ColorSpeed = v),
+            ValueChanged = v => IteratorChange(i => i.ColorSpeed = v),
         };
         ItMix.SliderSettings = new ValueSliderSettings
         {
@@ -491,7 +491,7 @@ public partial class MainWindow : Window
             Increment = 0.001,
             AnimationPath = Ip("Mix"),
             ValueWillChange = Snapshot,
-            ValueChanged = v => UpdateSelectedIterator(i => i.Mix = v),
+            ValueChanged = v => IteratorChange(i => i.Mix = v),
         };
         ItAdd.SliderSettings = new ValueSliderSettings
         {
@@ -501,7 +501,7 @@ public partial class MainWindow : Window
             Increment = 0.001,
             AnimationPath = Ip("Add"),
             ValueWillChange = Snapshot,
-            ValueChanged = v => UpdateSelectedIterator(i => i.Add = v),
+            ValueChanged = v => IteratorChange(i => i.Add = v),
         };
     }
 

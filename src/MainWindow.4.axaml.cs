@@ -15,7 +15,7 @@ namespace IFSRenderer.AvaloniaShell;
 
 public partial class MainWindow : Window
 {
-    private void OnExportResolutionChanged(object? sender, RoutedEventArgs e)
+    private void ApplyExportResolution()
     {
         // Setting a box's value from code raises this handler again, so every write that comes
         // from the code is wrapped in _syncingUi and ignored here.
@@ -273,10 +273,10 @@ public partial class MainWindow : Window
     // ===================================================================
 
     private void OnToggleLeftPanel(object? sender, RoutedEventArgs e)
-        => TogglePanel(LeftPanel, MenuPanelIterators, "_Tone mapping panel", dock: 0, LeftSplitter, 200);
+        => TogglePanel(LeftPanel, MenuPanelIterators, "_Tone mapping panel", column: 0, LeftSplitter, 200);
 
     private void OnTogglePropertiesPanel(object? sender, RoutedEventArgs e)
-        => TogglePanel(PropertiesPanel, MenuPanelProperties, "_Properties panel", dock: 4, RightSplitter, 250);
+        => TogglePanel(PropertiesPanel, MenuPanelProperties, "_Properties panel", column: 4, RightSplitter, 250);
 
     private void OnToggleGraphPanel(object? sender, RoutedEventArgs e)
     {
@@ -355,7 +355,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Selection made in the node graph: select the iterator and keep the list in step.
     /// </summary>
-    private void OnGraphSelected(Iterator it)
+    private void SelectFromGraph(Iterator it)
     {
         SelectIterator(it);
         // An iterator that is not in the list gives -1 and leaves the list selection unchanged.

@@ -18,7 +18,7 @@ public partial class MainWindow : Window
 
     // --- file actions ---------------------------------------------------------------
 
-    private async Task OpenPath(string path, bool addToRecents)
+    private async Task OpenPath(string path, bool addToRecents = true)
     {
         // Any failure from parsing or reading the file lands in the status bar instead of
         // propagating out of this async method.

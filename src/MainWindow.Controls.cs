@@ -445,31 +445,6 @@ public partial class MainWindow
         MenuRecent.IsEnabled = items.Count > 0;
     }
 
-    private async Task OpenPath(string path, bool addToRecents = true)
-    {
-        try
-        {
-            IFS f = await IFSRenderer.Shared.IfsNodesSerializer.DeserializeFromPathAsync(
-                path, _service.Transforms, _service.Effects);
-            LoadFractal(f, Path.GetFileName(path));
-            if (addToRecents)
-            {
-                // Removing first and then inserting at the front moves a reopened file to the top
-                // without a duplicate; the list is then cut to ten entries.
-                _settings.RecentFiles.Remove(path);
-                _settings.RecentFiles.Insert(0, path);
-                _settings.RecentFiles = _settings.RecentFiles.Take(10).ToList();
-                // The menu is rebuilt before saving so it shows the new order straight away.
-                RebuildRecentMenu();
-                _settings.Save();
-            }
-        }
-        catch (Exception ex)
-        {
-            StatusText.Text = "Failed to open " + Path.GetFileName(path) + ": " + ex.Message;
-        }
-    }
-
     private void StartNavigationTick()
     {
         // Tracked globally (tunnel events) so the shortcuts work no matter which control has focus.
@@ -516,9 +491,9 @@ public partial class MainWindow
             // Each axis is a held-key difference in the range -1 to 1; D/A, E/Q and W/S move along
             // X, Y and Z, and L/J, K/I and U/O rotate.
             Vector3 translate =
-                new Vector3(KeyHeld(Key.D) - KeyHeld(Key.A), KeyHeld(Key.E) - KeyHeld(Key.Q), KeyHeld(Key.W) - KeyHeld(Key.S)) * 0.005f;
+                new Vector3(KeyValue(Key.D) - KeyValue(Key.A), KeyValue(Key.E) - KeyValue(Key.Q), KeyValue(Key.W) - KeyValue(Key.S)) * 0.005f;
             Vector3 rotate =
-                new Vector3(KeyHeld(Key.L) - KeyHeld(Key.J), KeyHeld(Key.K) - KeyHeld(Key.I), KeyHeld(Key.U) - KeyHeld(Key.O)) * 0.03f;
+                new Vector3(KeyValue(Key.L) - KeyValue(Key.J), KeyValue(Key.K) - KeyValue(Key.I), KeyValue(Key.U) - KeyValue(Key.O)) * 0.03f;
 
             if (translate.LengthSquared() <= 0f && rotate.LengthSquared() <= 0f)
                 return;

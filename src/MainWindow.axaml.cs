@@ -12,12 +12,10 @@ namespace IFSRenderer.AvaloniaShell;
 /// </summary>
 public partial class MainWindow : Window
 {
-    private readonly Rendering.IRenderQueue _service;
     /// <summary>
     /// Stays null until a preview bitmap has been assigned.
     /// </summary>
     private WriteableBitmap? _bitmap;
-    private bool _framePending;
     private bool _syncingUi;
     private Point _lastPointer;
     private bool _dragging;
