@@ -462,7 +462,7 @@ public sealed class AnimationPanel : Grid
     detachedWindow = window;
     // Owning the window from the main one keeps it above the main window and closes it along with
     // it.
-    if (VisualRoot is Window main) window.Show(main);
+    if (TopLevel.GetTopLevel(host) is Window main) window.Show(main);
     else window.Show();
   }
 

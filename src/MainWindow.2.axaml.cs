@@ -427,6 +427,7 @@ public partial class MainWindow : Window
             await _service.ReloadPluginsAsync(AssetPaths.Library, AssetPaths.Transforms);
             ((ItemsControl)TransformCombo).ItemsSource = _service.Transforms.Select(t => t.Name).ToList();
             ((ItemsControl)PostFxAddCombo).ItemsSource = _service.Effects.Select(t => t.Name).ToList();
+            TransformBrowserView.SetTransforms(_service.Transforms);
             // If a document is loaded, rebuild its node rows, post-effect rows, node editor and
             // timeline against the reloaded plugins.
             if (_service.Current != null)

@@ -151,7 +151,9 @@ public sealed class TransformBrowser : UserControl
 			HorizontalAlignment = HorizontalAlignment.Stretch,
 			HorizontalContentAlignment = HorizontalAlignment.Stretch,
 		};
-		// Clicking the ⋮ button opens its flyout and does not activate the transform.
+		// Clicking the ⋮ button opens its flyout and does not activate the transform: its click is
+		// handled there, so it does not bubble up to the row.
+		more.Click += (_, e) => e.Handled = true;
 		row.Click += (_, _) => TransformActivated?.Invoke(plugin);
 
 		// The details button appears only while the pointer is over the row; on exit it hides
