@@ -237,7 +237,7 @@ public partial class MainWindow : Window
         // editing text.
         AddShortcut("Ctrl+C", () => CopyParamsToClipboard(), false);
         AddShortcut("Ctrl+V", () => PasteParamsFromClipboard(), false);
-        AddShortcut("F1", () => Dialogs.OpenUrl("https://ifsrenderer.example/wiki"), true);
+        AddShortcut("F1", () => Dialogs.OpenUrl("https://wiki.example/IFSRenderer/wiki"), true);
         AddShortcut("Pause", ToggleRendering, true);
         AddShortcut("Ctrl+Z", Undo, true);
         AddShortcut("Ctrl+Y", Redo, true);
