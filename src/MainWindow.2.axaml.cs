@@ -300,10 +300,8 @@ public partial class MainWindow : Window
             return;
         var tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(),
             ("ifsrenderer-" + _service.Current.Title + ".png").Replace(System.IO.Path.DirectorySeparatorChar, '-'));
-        // Unlike the video exports, this has no default; an empty size box makes the cast throw
-        // before the try.
-        var width = (int)ExportWidth.Value!;
-        var height = (int)ExportHeight.Value!;
+        var width = (int)(ExportWidth.Value ?? 1920);
+        var height = (int)(ExportHeight.Value ?? 1080);
         var level = (int)QualitySlider.Value;
         OverlayText.IsVisible = true;
         OverlayText.Text = $"Rendering {width}x{height} for the clipboard…";
@@ -318,8 +316,9 @@ public partial class MainWindow : Window
             // The rendered image goes on the clipboard as a file list.
             var file = new System.IO.FileInfo(tempPath).FullName;
             var data = new DataObject();
-            // The path is made absolute before it goes on the clipboard.
-            data.Set(DataFormats.Files, new[] { file });
+            // The path is made absolute before it goes on the clipboard, as the storage item that
+            // the Files format holds.
+            data.Set(DataFormats.Files, new[] { await StorageProvider.TryGetFileFromPathAsync(file) });
             await Clipboard.SetDataObjectAsync(data);
             StatusText.Text = "Rendered image copied to the clipboard";
         }

@@ -184,6 +184,10 @@ public partial class MainWindow : Window
 
     // ---------- presentation ----------
 
+    /// <summary>The ticker's last status line, and since when another message has stood there.</summary>
+    private string? _tickerLine;
+    private DateTime? _messageSince;
+
     private void StartStatusTicker()
     {
         var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
@@ -193,13 +197,19 @@ public partial class MainWindow : Window
             if (f is null) return;
             if (_service.LastError is { } renderError)
             {
-                StatusText.Text = "Rendering stopped: " + renderError.Message +
+                StatusText.Text = _tickerLine = "Rendering stopped: " + renderError.Message +
                                   "   ·   View ▸ Resume rendering to retry";
                 return;
             }
-            StatusText.Text = $"{f.Title}   ·   level {_service.IterationLevel}/{f.TargetIterationLevel:F0}" +
-                              $"   ·   {_service.TotalIterations:N0} iterations   ·   " +
-                              $"{_service.FrameWidth}x{_service.FrameHeight} preview   ·   {_service.Fps:F0} fps";
+            // A message that an action wrote stays five seconds before the figures come back.
+            var shown = StatusText.Text;
+            if (string.IsNullOrEmpty(shown) || shown == _tickerLine || DateTime.UtcNow - (_messageSince ??= DateTime.UtcNow) > TimeSpan.FromSeconds(5))
+            {
+                StatusText.Text = _tickerLine = $"{f.Title}   ·   level {_service.IterationLevel}/{f.TargetIterationLevel:F0}" +
+                                  $"   ·   {_service.TotalIterations:N0} iterations   ·   " +
+                                  $"{_service.FrameWidth}x{_service.FrameHeight} preview   ·   {_service.Fps:F0} fps";
+                _messageSince = null;
+            }
             RefreshCameraFields();
 
             // Performance panel.
