@@ -568,11 +568,9 @@ public sealed class RenderService : IRenderQueue, IDisposable
                 // resolution on this same instance.
                 fractal.ImageResolution = new(width, height);
 
-                // The scale goes to 1 before the new size loads, so a scale that fitted a smaller
-                // image to the display never sizes a histogram for this one.
-                r.SetHistogramScale(1.0);
-
                 r.LoadParams(fractal);
+
+                r.SetHistogramScale(1.0);
             }
             else
             {
@@ -625,10 +623,9 @@ public sealed class RenderService : IRenderQueue, IDisposable
                 fractal.ImageResolution = new(width, height);
                 fractal.TargetIterationLevel = targetLevel;
 
-                // Scale first, as in SetViewport.
-                _renderer!.SetHistogramScale(1.0);
+                _renderer!.LoadParams(fractal);
 
-                _renderer.LoadParams(fractal);
+                _renderer.SetHistogramScale(1.0);
 
                 // Blocks the render thread until the level is reached, so other commands and
                 // presents wait the whole time.

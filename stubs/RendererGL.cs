@@ -24,6 +24,7 @@ public sealed class RendererGL : IAsyncDisposable
     private double _histogramScale = 1;
     private int _displayWidth, _displayHeight;
     private float[] _histogram = [];
+    private bool _histogramStale = true;
     private byte[] _image = [];
     private ulong _random = 1;
     private uint _seed;
@@ -124,17 +125,28 @@ public sealed class RendererGL : IAsyncDisposable
         var size = _ifs?.ImageResolution ?? default;
         HistogramWidth = Math.Max((int)Math.Round(size.Width * _histogramScale), 1);
         HistogramHeight = Math.Max((int)Math.Round(size.Height * _histogramScale), 1);
-        if (_histogram.Length != HistogramWidth * HistogramHeight * 4)
-            _histogram = new float[HistogramWidth * HistogramHeight * 4];
         Clear();
     }
 
     /// <summary>Empties the histogram and restarts the count; the fractal is read again on the next dispatch.</summary>
     private void Clear()
     {
-        Array.Clear(_histogram);
+        _histogramStale = true;
         TotalIterations = 0;
         _uploaded = false;
+    }
+
+    /// <summary>
+    /// Sizes and empties the histogram when a resize or an invalidation asked for it. Done on use,
+    /// since a load can pass through an interim size (a new image at the old scale) on its way.
+    /// </summary>
+    private void PrepareHistogram()
+    {
+        if (!_histogramStale) return;
+        int length = HistogramWidth * HistogramHeight * 4;
+        if (_histogram.Length != length) _histogram = new float[length];
+        else Array.Clear(_histogram);
+        _histogramStale = false;
     }
 
     private void Upload(IFS ifs)
@@ -202,6 +214,7 @@ public sealed class RendererGL : IAsyncDisposable
     {
         var ifs = _ifs;
         if (ifs is null || ifs.Iterators.Count == 0) return;
+        PrepareHistogram();
         if (!_uploaded) Upload(ifs);
         var view = new View(ifs.Camera, HistogramWidth, HistogramHeight);
         float entropy = (float)ifs.Entropy;
@@ -284,6 +297,7 @@ public sealed class RendererGL : IAsyncDisposable
     {
         int pixels = HistogramWidth * HistogramHeight;
         if (_image.Length != pixels * 4) _image = new byte[pixels * 4];
+        PrepareHistogram();
         var ifs = _ifs;
         if (ifs is null) return;
         var bg = new Vector3(ifs.BackgroundColor.R, ifs.BackgroundColor.G, ifs.BackgroundColor.B) / 255f;
@@ -327,6 +341,7 @@ public sealed class RendererGL : IAsyncDisposable
     /// <summary>The unscaled histogram as [row][column][R, G, B, density], top row first.</summary>
     public Task<float[][][]> ReadHistogramData()
     {
+        PrepareHistogram();
         var rows = new float[HistogramHeight][][];
         for (int y = 0; y < HistogramHeight; y++)
         {

@@ -140,9 +140,9 @@ public class DialogTests
         Assert.StartsWith("https://", await Shell.Opened(() => window.KeyPressQwerty(PhysicalKey.F1, RawInputModifiers.None)));
     }
 
-    // The Save case, which stays open when the save dialog is dismissed, needs SaveFractal (area C):
-    // [InlineData("Save", true, true)].
+    // Save on the unlinked template opens the save dialog, which headless dismisses: the window stays.
     [AvaloniaTheory]
+    [InlineData("Save", true, true)]
     [InlineData("Cancel", false, true)]
     [InlineData("Discard", true, false)]
     [InlineData("", true, true)]
