@@ -175,6 +175,7 @@ public partial class MainWindow
         ShadingCombo.SelectionChanged += (_, _) =>
         {
             if (_syncingUi || _selectedIterator == null || ShadingCombo.SelectedItem is not ShadingMode mode) return;
+            Snapshot();
             IteratorChange(i => i.ShadingMode = mode);
         };
         IteratorNameBox.TextChanged += (_, _) =>
@@ -184,9 +185,11 @@ public partial class MainWindow
             var name = string.IsNullOrWhiteSpace(IteratorNameBox.Text) ? null : IteratorNameBox.Text;
             // The iterator reference is captured before posting, so the rename applies to the
             // iterator selected when the text changed even if the selection moves first.
-            _service.Post(_ => it.Name = name);
-            RefreshIteratorLabel(it);
-            NodeEditorView.InvalidateVisual();
+            PostThenRefresh(_ => it.Name = name, () =>
+            {
+                RefreshIteratorLabel(it);
+                NodeEditorView.InvalidateVisual();
+            });
         };
         IteratorList.SelectionChanged += (_, _) =>
         {
@@ -411,18 +414,20 @@ public partial class MainWindow
             // Choosing the transform the iterator already has leaves it unchanged, although a
             // snapshot was already taken.
             if (ReferenceEquals(plugin, it.Transform)) return;
-            _service.Post(r =>
+            IteratorName.Text = plugin.Name;
+            // The parameter sliders are rebuilt for the new transform's parameter set, with edits
+            // invalidating the render parameter buffer, once the render thread has switched it.
+            PostThenRefresh(r =>
             {
                 it.SetTransform(plugin);
                 r.InvalidateParamsBuffer();
+            }, () =>
+            {
+                BuildParamSliders(IteratorParams, it.RealParams, it.Vec3Params, () =>
+                    _service.Post(r => r.InvalidateParamsBuffer()), it.Transform?.RealParams, it.Transform?.Vec3Params, $"[{it.Id}]");
+                RefreshIteratorLabel(it);
+                NodeEditorView.InvalidateVisual();
             });
-            IteratorName.Text = plugin.Name;
-            // The parameter sliders are rebuilt for the new transform's parameter set, with edits
-            // invalidating the render parameter buffer.
-            BuildParamSliders(IteratorParams, it.RealParams, it.Vec3Params, () =>
-                _service.Post(r => r.InvalidateParamsBuffer()), it.Transform?.RealParams, it.Transform?.Vec3Params, $"[{it.Id}]");
-            RefreshIteratorLabel(it);
-            NodeEditorView.InvalidateVisual();
         };
 
         // The connection weight reuses the slider control; label, range and step are set here.
@@ -440,14 +445,13 @@ public partial class MainWindow
                 // The endpoints are taken from the connection selected when the slider moved, not
                 // when the posted action runs.
                 var (from, to) = connection;
-                _service.Post(r =>
+                PostThenRefresh(r =>
                 {
                     // Writing 0 keeps the entry in WeightTo; the tooltip describes 0 weight as no
                     // connection.
                     from.WeightTo[to] = v;
                     r.InvalidateParamsBuffer();
-                });
-                NodeEditorView.InvalidateVisual();
+                }, NodeEditorView.InvalidateVisual);
             },
         };
 

@@ -284,8 +284,8 @@ public partial class MainWindow : Window
             c.ProjectionTilt = fresh.ProjectionTilt;
         });
         // The sliders do not follow model changes on their own, so the UI is refreshed after the
-        // reset is posted.
-        PushStateToUi(f);
+        // reset has run.
+        PostThenRefresh(_ => { }, () => PushStateToUi(f));
     }
 
     /// <summary>

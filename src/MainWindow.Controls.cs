@@ -206,6 +206,7 @@ public partial class MainWindow
         // expanded parameter area.
         expander.PointerEntered += (_, _) => tools.IsVisible = true;
         expander.PointerExited += (_, _) => tools.IsVisible = false;
+        expander.GotFocus += (_, _) => _selectedLayer = layer;
 
         return expander;
     }

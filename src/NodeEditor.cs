@@ -235,7 +235,7 @@ public sealed class NodeEditor : Control
         if (_fractal == null) return;
         // This fills in positions when the fractal gained iterators after SetFractal, or when none
         // were laid out yet.
-        if (_positions.Count == 0) Layout();
+        if (_fractal.Iterators.Any(it => !_positions.ContainsKey(it))) Layout();
 
         // The scale is applied before the translation, which matches ToWorld: screen = world·zoom
         // + pan.
