@@ -25,8 +25,7 @@ public class EditingPaletteTests
         await TestApp.Until(() => window.OwnedWindows.Count == 1);
         var list = (ListBox)window.OwnedWindows[0].Content!;
         list.SelectedIndex = 1;
-        await TestApp.Until(() => f.Palette.Name == "Ice");
-        Assert.Same(f.Palette, window.PaletteBar.Palette);
+        await TestApp.Until(() => f.Palette.Name == "Ice" && window.PaletteBar.Palette == f.Palette);
         Assert.Empty(window.OwnedWindows);
 
         // A click on the strip sets the selected iterator's colour index.
