@@ -89,6 +89,9 @@ public class PluginTests
         var effectInfo = window.PostFxLayers.GetLogicalDescendants().OfType<Button>().Single(b => b.Flyout != null);
         var vignette = service.Effects.Single(e => e.Name == "Vignette").FilePath;
         Assert.Equal(vignette, await Shell.Opened(() => Shell.Click(Shell.Find<Button>((StackPanel)((Flyout)effectInfo.Flyout!).Content!, "✏️ Edit source"))));
+        // The effect card last chosen is the one the panel's edit button opens.
+        window.PostFxLayers.Children[0].GetLogicalDescendants().OfType<CheckBox>().First().Focus();
+        Assert.Equal(vignette, await Shell.Opened(() => Shell.Click(window.BtnEditEffect)));
     }
 
     [AvaloniaFact]
