@@ -285,10 +285,15 @@ public sealed class AnimationPanel : Grid
       handles.ItemsSource = HandleTypes;
       interpolation.ItemsSource = Enum.GetValues<InterpolationMode>();
       easing.ItemsSource = Enum.GetValues<EasingDirection>();
-      keyType.SelectionChanged += (_, _) => EditKeyframe(k =>
+      keyType.SelectionChanged += (_, _) =>
       {
-        if (keyType.SelectedItem is KeyTypeItem item) k.Type = item.Value;
-      });
+        EditKeyframe(k =>
+        {
+          if (keyType.SelectedItem is KeyTypeItem item) k.Type = item.Value;
+        });
+        // The rows and the shared spinner follow the new type.
+        if (!syncing) RefreshKeyframeFields();
+      };
       handles.SelectionChanged += (_, _) => EditKeyframe(k =>
       {
         if (handles.SelectedItem is not HandleItem item) return;
@@ -497,6 +502,10 @@ public sealed class AnimationPanel : Grid
           spinner.FontSize = ControlFontSize;
           spinner.Height = ControlHeight;
           spinner.Padding = new(4, 0);
+          // The theme's spin buttons would leave no room for the value at these widths; the
+          // arrow keys and the wheel still spin it, as on the value sliders.
+          spinner.ShowButtonSpinner = false;
+          spinner.VerticalContentAlignment = VerticalAlignment.Center;
           break;
         case TemplatedControl templated:
           templated.FontSize = ControlFontSize;
@@ -530,6 +539,10 @@ public sealed class AnimationPanel : Grid
   public void SetFractal(IFSEngine.Model.IFS? fractal)
   {
     this.fractal = fractal;
+    // Drivers read back from an undo step or a file come without a sampler: they sample the loaded clip.
+    if (audio is { } clip && fractal is not null)
+      foreach (var channel in fractal.Dopesheet.Channels.Values)
+        channel.AudioChannelDriver?.SetSamplerFunction((d, t) => clip.Sample(d.AudioChannelId, d.MinFrequency, d.MaxFrequency, t));
     sheet.SetDopesheet(fractal?.Dopesheet);
     curve.SetDopesheet(fractal?.Dopesheet);
     curve.SnapFps = fractal?.Dopesheet.Fps ?? 30;

@@ -127,6 +127,8 @@ internal sealed class DopesheetCanvas : Control
         // With no sheet only the background is painted: no ruler, spectrogram or playhead.
         if (_sheet is null) return;
 
+        // The ruler's band is filled first, so the spectrogram shows behind its ticks and labels.
+        ctx.DrawRectangle(TrackBg, null, new Rect(0, 0, Bounds.Width, RulerHeight));
         DrawSpectrogram(ctx);
         DrawRuler(ctx);
 
@@ -170,7 +172,6 @@ internal sealed class DopesheetCanvas : Control
 
     void DrawRuler(DrawingContext ctx)
     {
-        ctx.DrawRectangle(TrackBg, null, new Rect(0, 0, Bounds.Width, RulerHeight));
         ctx.DrawLine(GridPen, new Point(0, RulerHeight), new Point(Bounds.Width, RulerHeight));
         // Aims for a label roughly every 80px: a 10 s span over 400px asks NiceStep for about 2 s.
         double step = CurveCanvas.NiceStep(View.Span / Math.Max(TrackWidth / 80.0, 1));
@@ -206,9 +207,9 @@ internal sealed class DopesheetCanvas : Control
             _spectrogram = new float[columns * 24];
             for (int c = 0; c < columns; c++)
             {
-                // Columns sample evenly from 0 to the shorter of the sheet and the audio length;
-                // columns >= 4 keeps the divisor positive.
-                double time = (double)c / (columns - 1) * Math.Min(Length, (double)_audio.Length);
+                // Columns sample evenly from 0 to the sheet's length, as the ruler spans it, and
+                // past the audio's end they are silent; columns >= 4 keeps the divisor positive.
+                double time = (double)c / (columns - 1) * Length;
                 var bands = _audio.GetLogSpectrum(0, time, 20, 20000);
                 for (int band = 0; band < 24; band++)
                 {

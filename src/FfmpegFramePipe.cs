@@ -24,6 +24,7 @@ internal sealed class FfmpegFramePipe : IDisposable
     Process? _process;
     Stream? _stdin;
     Task? _drain;
+    int _rowBytes;
     readonly StringBuilder _stderr = new();
 
     public FfmpegFramePipe(string exePath, string userArgs, string outputPath,
@@ -139,6 +140,7 @@ internal sealed class FfmpegFramePipe : IDisposable
             // Relative IO names resolve next to the export, not next to the executable.
             WorkingDirectory = Path.GetDirectoryName(OutputPath) ?? ".",
         };
+        _rowBytes = width * 4;
         foreach (var a in BuildArgs(width, height, fps, UserArgs, OutputPath, AudioPath, DurationSeconds))
             psi.ArgumentList.Add(a);
         // Failures from the process launch are rewrapped with a hint about where the path is set.
@@ -169,7 +171,13 @@ internal sealed class FfmpegFramePipe : IDisposable
         if (_stdin is null) throw new InvalidOperationException("The ffmpeg pipe was not started.");
         // FramesWritten counts only writes that finished, so the error message reports how many
         // frames ffmpeg took.
-        try { _stdin.Write(bgra); FramesWritten++; }
+        // The renderer's rows come bottom first; ffmpeg reads the top row first.
+        try
+        {
+            for (int row = bgra.Length - _rowBytes; row >= 0; row -= _rowBytes)
+                _stdin.Write(bgra.Slice(row, _rowBytes));
+            FramesWritten++;
+        }
         catch (IOException ex)
         {
             throw new InvalidOperationException(

@@ -267,6 +267,10 @@ public partial class MainWindow : Window
         // writes, e.g. frame_00001.png.
         foreach (var a in new[] { "-y", "-framerate", fps.ToString(), "-i", "frame_%05d.png" })
             psi.ArgumentList.Add(a);
+        // The loaded audio is muxed in, cut at the clip's length as the piped export does.
+        if (AnimationView.AudioPath is { } audio)
+            foreach (var a in new[] { "-i", audio, "-t", _service.Current!.Dopesheet.Length.TotalSeconds.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) })
+                psi.ArgumentList.Add(a);
         var encodeArgs = _settings.FfmpegArgs;
         // Blank encoder arguments fall back to H.264 in yuv420p at CRF 18.
         if (string.IsNullOrWhiteSpace(encodeArgs))

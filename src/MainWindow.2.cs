@@ -261,19 +261,33 @@ public partial class MainWindow
         AnimationView.AudioFilePicker = PickAudioFile;
         AnimationView.ChannelCsvPicker = PickChannelCsv;
         AnimationView.ImportFailed += message => StatusText.Text = message;
+        // The sliders of the fractal, the camera and the selected iterator show the animated
+        // values; the iterator's are only set, as rebuilding them at each frame stalls playback.
+        void ShowAnimatedValues(IFS f)
+        {
+            PushStateToUi(f);
+            RefreshCameraFields();
+            if (_selectedIterator is { } it)
+            {
+                (ItWeight.Value, ItOpacity.Value, ItColorIndex.Value, ItColorSpeed.Value, ItStartWeight.Value, ItMix.Value, ItAdd.Value) =
+                    (it.BaseWeight, it.Opacity, it.ColorIndex, it.ColorSpeed, it.StartWeight, it.Mix, it.Add);
+                foreach (var slider in IteratorParams.Children.OfType<ValueSlider>())
+                    slider.Value = it.RealParams[slider.Label];
+            }
+            IFSRenderer.AvaloniaShell.Controls.ValueSlider.NotifyAnimationStateChanged();
+        }
         AnimationView.TimeChanged += t =>
         {
             // Without dopesheet channels there is nothing to evaluate, so scrubbing leaves the
             // parameters as they are.
             if (_service.Current is not { } f || f.Dopesheet.Channels.Count == 0) return;
-            _service.Post(r =>
+            PostThenRefresh(r =>
             {
                 // The time is converted to TimeOnly, which wraps at 24 hours, so seconds past one
                 // day wrap around.
                 f.EvaluateAt(TimeOnly.FromTimeSpan(TimeSpan.FromSeconds(t)));
                 r.InvalidateParamsBuffer();
-            });
-            IFSRenderer.AvaloniaShell.Controls.ValueSlider.NotifyAnimationStateChanged();
+            }, () => ShowAnimatedValues(f));
         };
         AnimationView.Changed += () =>
         {
@@ -286,7 +300,7 @@ public partial class MainWindow
             {
                 f.EvaluateAt(TimeOnly.FromTimeSpan(TimeSpan.FromSeconds(AnimationView.CurrentTime)));
                 r.InvalidateParamsBuffer();
-            }, () => { PushStateToUi(f); IFSRenderer.AvaloniaShell.Controls.ValueSlider.NotifyAnimationStateChanged(); });
+            }, () => ShowAnimatedValues(f));
         };
         AnimationView.ExportRequested += async () => await ExportClip();
         MenuSaveQuick.Click += async (_, _) => await SaveFractal();

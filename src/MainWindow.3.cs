@@ -22,9 +22,9 @@ public partial class MainWindow : Window
             IFS? f = _service.Current;
             if (f == null || !f.Dopesheet.Channels.TryGetValue(path, out var ch)) return null;
             double now = AnimationView.CurrentTime;
-            // Exact equality is safe only because keyframe times and the current time come from
-            // the same timeline values; a key a hair off the playhead does not count as set.
-            return ch.Keyframes.Any(kf => kf.t == now);
+            // Keys are stored to the tick of a TimeOnly, so a key within a microsecond of the
+            // playhead is the one keyed there.
+            return ch.Keyframes.Any(kf => System.Math.Abs(kf.t - now) < 1e-6);
         };
 
         // Mark a slider whose value differs from its channel's animated value at the current time.

@@ -466,7 +466,8 @@ public partial class MainWindow
                 ToggleRendering();
                 e.Handled = true;
             }
-            else if (e.Key == Key.Delete)
+            // The curve editor deletes its own selected key.
+            else if (e.Key == Key.Delete && e.Source is not CurveCanvas)
             {
                 RemoveSelected();
                 e.Handled = true;
