@@ -773,8 +773,9 @@ public sealed class RenderService : IRenderQueue, IDisposable
 
                     _renderer.SetHistogramScale(1.0);
 
+                    // The level may be animated: each frame is finished at its own.
                     AccumulateToLevel(
-                        targetLevel,
+                        (int)Math.Ceiling(fractal.TargetIterationLevel),
                         () => IterationLevel,
                         _renderer.DispatchCompute);
 

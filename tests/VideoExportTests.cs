@@ -10,13 +10,14 @@ namespace IFSRenderer.AvaloniaShell.Tests;
 public class VideoExportTests
 {
     /// <summary>The sample, half a second at 8 fps (4 frames), in a started service.</summary>
-    private static async Task<RenderService> Service()
+    private static async Task<RenderService> Service(Action<IFSEngine.Model.IFS>? setUp = null)
     {
         var service = new RenderService();
         await service.StartAsync(AssetPaths.Library, AssetPaths.Transforms);
         var fractal = await IfsNodesSerializer.LoadJsonFileAsync(TestApp.Template, service.Transforms, service.Effects, true);
         fractal.Dopesheet.Length = TimeSpan.FromSeconds(0.5);
         fractal.Dopesheet.Fps = 8;
+        setUp?.Invoke(fractal);
         service.LoadFractal(fractal, 64, 48);
         return service;
     }
@@ -55,6 +56,24 @@ public class VideoExportTests
         Assert.Equal(4, Directory.GetFiles(exr, "frame_*.exr").Length);
         Assert.Equal([0x76, 0x2f, 0x31, 0x01], File.ReadAllBytes(Path.Combine(exr, "frame_00003.exr")).Take(4));
         Assert.Equal(2, Directory.GetFiles(cut).Length);
+    }
+
+    [Fact]
+    public async Task Each_frame_accumulates_to_its_animated_target_level()
+    {
+        using var service = await Service(f =>
+        {
+            f.Dopesheet.AddOrUpdateChannel("Level", "TargetIterationLevel", new TimeOnly(0), 2);
+            f.Dopesheet.AddOrUpdateChannel("Level", "TargetIterationLevel", TimeOnly.FromTimeSpan(TimeSpan.FromSeconds(0.375)), 6);
+            f.Dopesheet.Channels["TargetIterationLevel"].Keyframes[0].Type = IFSEngine.Animation.KeyframeType.Linear;
+        });
+        var levels = new List<int>();
+
+        await service.ExportFramesAsync(Directory.CreateTempSubdirectory("ifsrenderer-frames").FullName, 320, 240, 2,
+            (_, _) => levels.Add(service.IterationLevel), () => false);
+
+        // 2, then 3.33, 4.67 and 6, each met in whole levels.
+        Assert.All(levels.Zip(new[] { 2, 4, 5, 6 }), l => Assert.InRange(l.First, l.Second, l.Second));
     }
 
     [Fact]
