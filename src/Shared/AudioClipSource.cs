@@ -53,8 +53,6 @@ public sealed class AudioClipSource
             if (id == "data") { start = pos + 8; break; }
             pos += 8 + (int)size + (int)(size & 1);
         }
-        if (Channels == 0 || _rate == 0)
-            throw new InvalidDataException("ffmpeg gave no audio for " + path);
 
         int frames = (end - start) / 4 / Channels;
         _samples = new float[Channels][];

@@ -74,8 +74,8 @@ public class Channel
     }
 
     /// <summary>
-    /// A sine growing to the end, whose last swing reaches the amplitude (at least 1, so the curve
-    /// still ends on the key) every period, in units of the segment.
+    /// A swing growing toward the end: its amplitude is in units of the change (at least 1, so the
+    /// curve still ends on the key), its period in units of the segment.
     /// </summary>
     private static double ElasticIn(double x, double amplitude, double period)
     {
@@ -133,12 +133,13 @@ public class Channel
         Handle Resolve(HandleType type, bool leftSide)
         {
             double reach = leftSide ? -left : right;
+            // Toward the neighbour on its side; at an end, in line with the other side.
+            double vector = leftSide ? (prev != null ? slopeIn : slopeOut) : (next != null ? slopeOut : slopeIn);
             return type switch
             {
                 HandleType.Free or HandleType.LockedAngle => leftSide
                     ? new(key.LeftHandleT, key.LeftHandleValue) : new(key.RightHandleT, key.RightHandleValue),
-                HandleType.Vector => new(key.t + reach, key.Value + reach * ((leftSide ? prev : next) != null
-                    ? (leftSide ? slopeIn : slopeOut) : (leftSide ? slopeOut : slopeIn))),
+                HandleType.Vector => new(key.t + reach, key.Value + reach * vector),
                 HandleType.Automatic => new(key.t + reach, key.Value + reach * smooth),
                 _ => new(key.t + reach, key.Value + reach * clamped),
             };
