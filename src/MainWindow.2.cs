@@ -274,7 +274,7 @@ public partial class MainWindow
                 foreach (var slider in IteratorParams.Children.OfType<ValueSlider>())
                     slider.Value = it.RealParams[slider.Label];
             }
-            IFSRenderer.AvaloniaShell.Controls.ValueSlider.NotifyAnimationStateChanged();
+            ValueSlider.NotifyAnimationStateChanged();
         }
         AnimationView.TimeChanged += t =>
         {
