@@ -256,8 +256,8 @@ public sealed class AnimationPanel : Grid
       channelPanel.Children.Add(removeChannel);
       channelPanel.Children.Add(channelList);
 
-      // Keyframe fields beside the list
-      var fields = new Grid { RowDefinitions = new RowDefinitions("*,Auto") };
+      // Keyframe fields beside the list; the two share the height, each scrolling in its half
+      var fields = new Grid { RowDefinitions = new RowDefinitions("*,*") };
       Grid.SetRow(channelPanel, 0);
       var editorScroll = new ScrollViewer { MaxHeight = 260, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, Content = editorHost };
       Grid.SetRow(editorScroll, 1);
