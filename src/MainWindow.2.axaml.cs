@@ -311,12 +311,7 @@ public partial class MainWindow : Window
         OverlayText.Text = $"Rendering {width}x{height} for the clipboard…";
         try
         {
-            await _service.ExportAsync(tempPath, width, height, level, null, new ExportMetadata
-            {
-                SaveMetadata = _settings.SaveMetadata,
-                IncludeParams = _settings.SaveMetadata && _settings.IncludeParamsInMetadata,
-                Author = _settings.AuthorName,
-            });
+            await _service.ExportAsync(tempPath, width, height, level, null, MetadataFromSettings());
             // The rendered image goes on the clipboard as a file list.
             var file = new System.IO.FileInfo(tempPath).FullName;
             var data = new DataObject();

@@ -77,6 +77,14 @@ public partial class MainWindow
         StatusText.Text = "Saved " + path;
     }
 
+    /// <summary>The image metadata the settings ask for; the parameters go in only with the metadata.</summary>
+    private ExportMetadata MetadataFromSettings() => new()
+    {
+        SaveMetadata = _settings.SaveMetadata,
+        IncludeParams = _settings.SaveMetadata && _settings.IncludeParamsInMetadata,
+        Author = _settings.AuthorName,
+    };
+
     /// <summary>Renders at the export size and target level and writes ".png" or ".exr".</summary>
     private async Task Export(string extension)
     {
@@ -102,12 +110,7 @@ public partial class MainWindow
         {
             await _service.ExportAsync(path, width, height, level,
                 reached => Dispatcher.UIThread.Post(() => OverlayText.Text = $"Rendering {width}x{height}: level {reached} of {level}"),
-                new ExportMetadata
-                {
-                    SaveMetadata = _settings.SaveMetadata,
-                    IncludeParams = _settings.SaveMetadata && _settings.IncludeParamsInMetadata,
-                    Author = _settings.AuthorName,
-                });
+                MetadataFromSettings());
             StatusText.Text = "Exported " + path;
         }
         catch (Exception ex)

@@ -13,15 +13,6 @@ namespace IFSRenderer.AvaloniaShell.Tests;
 
 public class AnimationPanelTests
 {
-    /// <summary>The main window as the program opens it, once the sample is in.</summary>
-    internal static async Task<MainWindow> Open(RenderService service)
-    {
-        var window = new MainWindow(service);
-        window.Show();
-        await TestApp.Until(() => service.Current != null && window.IteratorList.ItemCount == 5);
-        return window;
-    }
-
     internal static T Find<T>(Control root, Func<T, bool>? match = null) where T : Control =>
         root.GetLogicalDescendants().OfType<T>().First(c => match?.Invoke(c) ?? true);
 
@@ -43,7 +34,7 @@ public class AnimationPanelTests
     public async Task Sliders_the_key_button_and_animate_camera_key_at_the_playhead()
     {
         using var service = new RenderService();
-        var window = await Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var sheet = service.Current!.Dopesheet;
         var diamond = Find<Button>(window.BrightnessSlider);
 
@@ -75,7 +66,7 @@ public class AnimationPanelTests
     public async Task Scrubbing_and_playing_move_the_fractal_and_its_sliders()
     {
         using var service = new RenderService();
-        var window = await Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var f = service.Current!;
         var opacity = Find<Button>(window.ItOpacity);
         Key(window.BrightnessSlider, 1);
@@ -106,7 +97,7 @@ public class AnimationPanelTests
     public async Task Keys_are_moved_retyped_added_and_removed_on_the_dopesheet_and_curve()
     {
         using var service = new RenderService();
-        var window = await Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         Key(window.BrightnessSlider, 1);
         Spinner(window, 0).Value = 2;
         Key(window.BrightnessSlider, 3);
@@ -155,7 +146,7 @@ public class AnimationPanelTests
     public async Task Channels_are_renamed_and_removed_and_the_clip_takes_its_length_and_rate()
     {
         using var service = new RenderService();
-        var window = await Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var sheet = service.Current!.Dopesheet;
         Key(window.BrightnessSlider, 1);
         Key(window.GammaSlider, 0.5);
@@ -174,7 +165,7 @@ public class AnimationPanelTests
     public async Task Channels_are_imported_from_a_csv_of_a_column_per_path_and_a_row_per_frame()
     {
         using var service = new RenderService();
-        var window = await Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var csv = Path.Combine(Directory.CreateTempSubdirectory("ifsrenderer-csv").FullName, "beat.csv");
         File.WriteAllLines(csv, ["Brightness,Camera.Position.X", "1,0", "2,x", "3,0.5"]);
         window.AnimationView.ChannelCsvPicker = () => Task.FromResult<string?>(csv);
@@ -193,7 +184,7 @@ public class AnimationPanelTests
     public async Task An_audio_band_drives_a_channel_until_muted_or_unbound()
     {
         using var service = new RenderService();
-        var window = await Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var f = service.Current!;
         var tone = AudioTests.Tone(".wav", "aevalsrc=0.5*sin(440*2*PI*t)|0.5*sin(1000*2*PI*t):d=2");
         window.AnimationView.AudioFilePicker = () => Task.FromResult<string?>(tone);

@@ -11,18 +11,6 @@ namespace IFSRenderer.AvaloniaShell.Tests;
 /// <summary>Drives the main window and its dialogs as a user would.</summary>
 internal static class Shell
 {
-    /// <summary>Opens the main window as the program does and waits for the sample; the welcome screen is continued past.</summary>
-    public static async Task<MainWindow> Open(RenderService service)
-    {
-        var window = new MainWindow(service);
-        window.Show();
-        // The start runs on from loading the sample to showing the welcome screen without a break.
-        await TestApp.Until(() => service.Current != null);
-        foreach (var welcome in window.OwnedWindows.Where(w => w.Title == "Welcome").ToList())
-            Click(Find<Button>(welcome, "Continue"));
-        return window;
-    }
-
     public static async Task<Window> Dialog(Window owner, string title)
     {
         await TestApp.Until(() => owner.OwnedWindows.Any(w => w.Title == title && w.IsVisible));
@@ -66,7 +54,7 @@ public class DialogTests
         var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IFSRenderer", "settings.json");
         var before = File.Exists(file) ? File.ReadAllText(file) : null;
         using var service = new RenderService();
-        var window = await Shell.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         try
         {
             Shell.Click(window.MenuSettings);
@@ -119,7 +107,7 @@ public class DialogTests
     public async Task About_names_the_renderer()
     {
         using var service = new RenderService();
-        var window = await Shell.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         Shell.Click(window.MenuAbout);
         var dialog = await Shell.Dialog(window, "About IFSRenderer");
         Assert.Contains(dialog.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Renderer: " + service.GpuName);
@@ -131,7 +119,7 @@ public class DialogTests
     public async Task Help_links_open_with_the_default_program()
     {
         using var service = new RenderService();
-        var window = await Shell.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var opened = new List<string>();
         foreach (var item in new[] { window.MenuTutorials, window.MenuWiki, window.MenuForum, window.MenuIssues, window.MenuReportBug, window.MenuCheckUpdates })
             opened.Add(await Shell.Opened(() => Shell.Click(item)));
@@ -149,7 +137,7 @@ public class DialogTests
     public async Task Exit_asks_and_follows_the_choice(string choice, bool fromMenu, bool staysOpen)
     {
         using var service = new RenderService();
-        var window = await Shell.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         bool closed = false;
         window.Closed += (_, _) => closed = true;
         if (fromMenu) Shell.Click(window.MenuExit);

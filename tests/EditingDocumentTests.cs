@@ -14,7 +14,7 @@ public class EditingDocumentTests
     public async Task Post_effect_cards_add_reorder_enable_edit_and_remove_layers_and_no_move_past_the_ends_is_recorded()
     {
         using var service = new RenderService();
-        var window = await EditingWindow.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         string Order() => string.Join(",", service.Current!.PostEffects.Select(l => l.Effect.Name));
         Expander Card(int i) => (Expander)window.PostFxLayers.Children[i];
         Button Tool(int card, string glyph) => ((Grid)Card(card).Header!).Children.OfType<StackPanel>().Single()
@@ -47,7 +47,7 @@ public class EditingDocumentTests
     public async Task New_and_random_fractals_replace_the_sample_and_draw()
     {
         using var service = new RenderService();
-        var window = await EditingWindow.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var camera = service.Current!.Camera;
 
         window.Key(PhysicalKey.N, RawInputModifiers.Control);
@@ -71,7 +71,7 @@ public class EditingDocumentTests
     public async Task Undo_and_redo_step_back_and_forth_in_order_and_a_slider_drag_is_one_step()
     {
         using var service = new RenderService();
-        var window = await EditingWindow.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         (double, double) State() => (service.Current!.Brightness, service.Current.Vibrancy);
 
         window.BrightnessSlider.Type(2);
@@ -99,7 +99,7 @@ public class EditingDocumentTests
     public async Task Copied_parameters_paste_back_and_text_that_is_no_fractal_is_reported()
     {
         using var service = new RenderService();
-        var window = await EditingWindow.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var messages = new List<string?>();
         window.StatusText.PropertyChanged += (_, e) => { if (e.Property == TextBlock.TextProperty) messages.Add((string?)e.NewValue); };
 

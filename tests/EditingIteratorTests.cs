@@ -16,7 +16,7 @@ public class EditingIteratorTests
     public async Task The_iterator_buttons_keys_and_fields_edit_the_selected_iterator()
     {
         using var service = new RenderService();
-        var window = await EditingWindow.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var f = service.Current!;
         var core = f.Iterators[0];
 
@@ -53,7 +53,7 @@ public class EditingIteratorTests
     public async Task Split_makes_the_copy_the_child_and_duplicate_a_twin()
     {
         using var service = new RenderService();
-        var window = await EditingWindow.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var f = service.Current!;
         var (core, spherical, sinusoidal, swirl, linear) = (f.Iterators[0], f.Iterators[1], f.Iterators[2], f.Iterators[3], f.Iterators[4]);
         var coreOut = core.WeightTo.ToDictionary();
@@ -81,7 +81,7 @@ public class EditingIteratorTests
     public async Task The_graph_selects_nodes_and_connections_and_removing_a_node_drops_its_connections()
     {
         using var service = new RenderService();
-        var window = await EditingWindow.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var f = service.Current!;
         var (core, spherical) = (f.Iterators[0], f.Iterators[1]);
         var (a, b) = (IteratorPositions.GetPosition(core)!, IteratorPositions.GetPosition(spherical)!);

@@ -14,7 +14,7 @@ public class EditingPaletteTests
         File.WriteAllText(path, "Fire {\ngradient:\n title=\"Fire\" smooth=no\n index=0 color=255\n index=399 color=65535\n}\n" +
                                 "Ice {\ngradient:\n title=\"Ice\" smooth=no\n index=0 color=16711680\n index=399 color=16777215\n}\n");
         using var service = new RenderService();
-        var window = await EditingWindow.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var f = service.Current!;
 
         window.Drop(window.Viewport, path);

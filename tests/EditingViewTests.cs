@@ -17,7 +17,7 @@ public class EditingViewTests
     public async Task Dragging_and_the_wheel_move_the_camera_and_each_drag_is_one_undo_step()
     {
         using var service = new RenderService();
-        var window = await EditingWindow.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var camera = service.Current!.Camera;
         var start = window.ViewportHost.Centre(window);
 
@@ -50,7 +50,7 @@ public class EditingViewTests
     public async Task Reset_camera_puts_the_camera_and_its_sliders_back_to_their_defaults()
     {
         using var service = new RenderService();
-        var window = await EditingWindow.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var camera = service.Current!.Camera;
 
         window.FovSlider.Type(30);
@@ -65,7 +65,7 @@ public class EditingViewTests
     public async Task Tone_mapping_edits_keep_the_accumulation_and_quality_edits_restart_it()
     {
         using var service = new RenderService();
-        var window = await EditingWindow.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var f = service.Current!;
         await TestApp.Until(() => service.TotalIterations > 2_000_000);
 
@@ -84,7 +84,7 @@ public class EditingViewTests
     public async Task The_hex_box_sets_the_background_and_an_unparsable_hex_leaves_it()
     {
         using var service = new RenderService();
-        var window = await EditingWindow.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var f = service.Current!;
 
         window.BgHex.Text = "102030";
@@ -104,7 +104,7 @@ public class EditingViewTests
     public async Task Rendering_pauses_and_the_export_size_follows_the_aspect_link_presets_and_final_mode()
     {
         using var service = new RenderService();
-        var window = await EditingWindow.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var f = service.Current!;
 
         window.Key(PhysicalKey.Space);

@@ -12,18 +12,9 @@ using IFSRenderer.Shared;
 
 namespace IFSRenderer.AvaloniaShell.Tests;
 
-/// <summary>The main window as the program opens it, on the sample, with the welcome dialog dismissed.</summary>
+/// <summary>Helpers for driving the main window's editing controls.</summary>
 internal static class EditingWindow
 {
-    public static async Task<MainWindow> Open(RenderService service)
-    {
-        var window = new MainWindow(service);
-        window.Show();
-        await TestApp.Until(() => window.IteratorList.ItemCount == 5 && window.OwnedWindows.Count == 1);
-        window.OwnedWindows[0].Close();
-        return window;
-    }
-
     /// <summary>Types a value into the slider's box, as a user edit.</summary>
     public static void Type(this ValueSlider slider, double value) =>
         slider.GetLogicalDescendants().OfType<NumericUpDown>().Single().Value = (decimal)value;

@@ -13,14 +13,6 @@ namespace IFSRenderer.AvaloniaShell.Tests;
 /// <summary>Opening and saving through the window. One class, so the tests that share the settings file run one at a time.</summary>
 public class FileTests
 {
-    private static async Task<MainWindow> OpenWindow(RenderService service)
-    {
-        var window = new MainWindow(service);
-        window.Show();
-        await TestApp.Until(() => service.Current != null && window.Title!.EndsWith("nebula_sample.ifsjson"));
-        return window;
-    }
-
     private static string TempFile(string name) => Path.Combine(Directory.CreateTempSubdirectory("ifsrenderer-files").FullName, name);
 
     private static void Click(MenuItem item) => item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
@@ -35,7 +27,7 @@ public class FileTests
         File.Copy(TestApp.Template, path);
         AppSettings.Load().AddRecent(path);
         using var service = new RenderService();
-        var window = await OpenWindow(service);
+        var window = await TestApp.OpenMainWindow(service);
 
         Click(Entry(window.MenuRecent, "copy.ifsjson"));
         await TestApp.Until(() => window.Title == "IFSRenderer — copy.ifsjson");
@@ -57,7 +49,7 @@ public class FileTests
     {
         var before = File.ReadAllText(TestApp.Template);
         using var service = new RenderService();
-        var window = await OpenWindow(service);
+        var window = await TestApp.OpenMainWindow(service);
 
         var sample = service.Current;
         Click(Entry(window.MenuTemplates, "nebula sample"));
@@ -78,7 +70,7 @@ public class FileTests
     public async Task A_png_dropped_on_the_window_gives_back_the_fractal_it_was_exported_with()
     {
         using var service = new RenderService();
-        var window = await OpenWindow(service);
+        var window = await TestApp.OpenMainWindow(service);
         var path = TempFile("render.png");
         service.Current!.Title = "Exported";
         await service.ExportAsync(path, 32, 18, 1);
@@ -96,7 +88,7 @@ public class FileTests
     public async Task A_file_that_holds_no_fractal_says_so_in_the_status_bar(string name, string message)
     {
         using var service = new RenderService();
-        var window = await OpenWindow(service);
+        var window = await TestApp.OpenMainWindow(service);
         var path = TempFile(name);
         if (name.EndsWith(".png"))
             PngParams.SavePng(path, new byte[4 * 4], 2, 2, null);

@@ -10,7 +10,7 @@ public class GeneratorTests
     public async Task The_generator_shows_rendered_candidates_makes_new_ones_and_sends_one_to_the_main_window()
     {
         using var service = new RenderService();
-        var window = await Shell.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var sample = service.Current!;
         Shell.Click(window.MenuGenerator);
         var generator = await Shell.Dialog(window, "Generator");

@@ -11,7 +11,7 @@ public class PanelTests
     public async Task Panels_and_hints_hide_and_show_and_the_animation_panel_detaches_and_docks_back()
     {
         using var service = new RenderService();
-        var window = await Shell.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         foreach (var (item, panel, column) in new[]
                  {
                      (window.MenuPanelIterators, (Control)window.LeftPanel, 0),

@@ -19,7 +19,7 @@ public class PluginTests
         var effect = Path.Combine(AssetPaths.Library, "PostEffects", "Vignette.ifsfx");
         var (transformText, effectText) = (File.ReadAllText(transform), File.ReadAllText(effect));
         using var service = new RenderService();
-        var window = await Shell.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         try
         {
             Write(transform, transformText.Replace("\"Description\": \"", "\"Description\": \"Edited. "));
@@ -79,7 +79,7 @@ public class PluginTests
     public async Task Plugin_folder_and_sources_open_with_the_default_program()
     {
         using var service = new RenderService();
-        var window = await Shell.Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         var browser = window.TransformBrowserView;
         Assert.Equal(AssetPaths.Transforms, await Shell.Opened(() => Shell.Click(Tool(browser, "📂"))));
         Assert.Equal(AssetPaths.Library, await Shell.Opened(() => Shell.Click(window.BtnOpenEffectDir)));

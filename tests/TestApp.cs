@@ -23,6 +23,17 @@ public static class TestApp
         ((await Task.WhenAll(Directory.GetFiles(AssetPaths.Transforms).Select(TransformPlugin.FromFile))).ToList(),
          (await Task.WhenAll(Directory.GetFiles(Path.Combine(AssetPaths.Library, "PostEffects")).Select(EffectPlugin.FromFile))).ToList());
 
+    /// <summary>Opens the main window as the program does, waits for the sample and continues past the welcome screen.</summary>
+    public static async Task<MainWindow> OpenMainWindow(RenderService service)
+    {
+        var window = new MainWindow(service);
+        window.Show();
+        // The start runs on from loading the sample to showing the welcome screen without a break.
+        await Until(() => window.IteratorList.ItemCount == 5 && window.OwnedWindows.Count == 1);
+        window.OwnedWindows[0].Close();
+        return window;
+    }
+
     /// <summary>Runs the UI thread's work until the condition holds.</summary>
     public static async Task Until(Func<bool> condition, int seconds = 60)
     {

@@ -117,7 +117,7 @@ public class VideoExportTests
     public async Task The_video_dialog_exports_piped_or_from_kept_frames_with_the_audio(bool keepFrames)
     {
         using var service = new RenderService();
-        var window = await Open(service);
+        var window = await TestApp.OpenMainWindow(service);
         window.AnimationView.AudioFilePicker = () => Task.FromResult<string?>(AudioTests.Tone(".wav"));
         Click(window.AnimationView, "Load audio…");
         await TestApp.Until(() => window.AnimationView.AudioPath != null);
