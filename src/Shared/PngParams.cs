@@ -108,8 +108,9 @@ public static class PngParams
         stream.Write(typeBytes);
         stream.Write(body);
         uint crc = 0xFFFFFFFF;
-        foreach (var b in typeBytes.Concat(body))
-            crc = CrcTable[(crc ^ b) & 0xFF] ^ (crc >> 8);
+        foreach (var part in new[] { typeBytes, body })
+            foreach (var b in part)
+                crc = CrcTable[(crc ^ b) & 0xFF] ^ (crc >> 8);
         BinaryPrimitives.WriteUInt32BigEndian(number, crc ^ 0xFFFFFFFF);
         stream.Write(number);
     }
