@@ -15,8 +15,6 @@ public class FileTests
 {
     private static string TempFile(string name) => Path.Combine(Directory.CreateTempSubdirectory("ifsrenderer-files").FullName, name);
 
-    private static void Click(MenuItem item) => item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-
     private static MenuItem Entry(MenuItem menu, string header) =>
         menu.ItemsSource!.Cast<MenuItem>().First(i => (string)i.Header! == header);
 
@@ -29,15 +27,15 @@ public class FileTests
         using var service = new RenderService();
         var window = await TestApp.OpenMainWindow(service);
 
-        Click(Entry(window.MenuRecent, "copy.ifsjson"));
+        Shell.Click(Entry(window.MenuRecent, "copy.ifsjson"));
         await TestApp.Until(() => window.Title == "IFSRenderer — copy.ifsjson");
         window.TitleBox.Text = "Edited";
         await TestApp.Until(() => service.Current!.Title == "Edited");
-        Click(window.MenuSave);
+        Shell.Click(window.MenuSave);
         await TestApp.Until(() => File.ReadAllText(path).Contains("\"Title\": \"Edited\""));
 
         var saved = service.Current!;
-        Click(Entry(window.MenuRecent, "copy.ifsjson"));
+        Shell.Click(Entry(window.MenuRecent, "copy.ifsjson"));
         await TestApp.Until(() => service.Current != saved);
         Assert.Equal("Edited", service.Current!.Title);
         Assert.Equal("IFSRenderer — copy.ifsjson", window.Title);
@@ -52,12 +50,12 @@ public class FileTests
         var window = await TestApp.OpenMainWindow(service);
 
         var sample = service.Current;
-        Click(Entry(window.MenuTemplates, "nebula sample"));
+        Shell.Click(Entry(window.MenuTemplates, "nebula sample"));
         await TestApp.Until(() => service.Current != sample);
         window.TitleBox.Text = "Edited template";
         await TestApp.Until(() => service.Current!.Title == "Edited template");
         // The headless save picker is dismissed at once, so nothing is written and nothing is linked.
-        Click(window.MenuSave);
+        Shell.Click(window.MenuSave);
         await Task.Delay(500);
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
 
