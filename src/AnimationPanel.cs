@@ -796,15 +796,9 @@ public sealed class AnimationPanel : Grid
     fractal.Dopesheet.AddOrUpdateChannel(descriptor.Label, descriptor.Path, TimeOnly.FromTimeSpan(TimeSpan.FromSeconds(CurrentTime)), current);
     RefreshChannels();
     // Rows are keyed by the parameter path, which is also the channel id passed above, so the path
-    // finds the new row.
+    // finds the new row. The list's handler points the sheet, the curve and the name box at it.
     var rowIndex = channelPaths.IndexOf(descriptor.Path);
-    if (rowIndex >= 0)
-    {
-      syncing = true;
-      try { channelList.SelectedIndex = rowIndex; }
-      finally { syncing = false; }
-      sheet.SelectedChannel = descriptor.Path;
-    }
+    if (rowIndex >= 0) channelList.SelectedIndex = rowIndex;
     sheet.InvalidateVisual();
     Changed?.Invoke();
   }

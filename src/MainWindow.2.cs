@@ -113,8 +113,8 @@ public partial class MainWindow
                 return;
             var preset = _resolutionPresets[ResolutionPresets.SelectedIndex].Value;
             // Both numeric boxes are set under the sync flag so their ValueChanged handlers do not
-            // apply the aspect link between the two writes; the resolution is applied once
-            // afterwards.
+            // apply the aspect link between the two writes; the link then takes the preset's
+            // ratio, and the resolution is applied once afterwards.
             _syncingUi = true;
             try
             {
@@ -122,6 +122,7 @@ public partial class MainWindow
                 ExportHeight.Value = preset[1];
             }
             finally { _syncingUi = false; }
+            RecomputeAspect();
             ApplyExportResolution();
         };
         ExportWidth.ValueChanged += (_, _) =>

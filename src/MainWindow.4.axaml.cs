@@ -319,19 +319,23 @@ public partial class MainWindow : Window
     /// Orbit the camera around the point at its focus distance.
     /// </summary>
     private void Orbit(float dx, float dy)
-        => CameraChange(c =>
+    {
+        // The controls are read here, on the UI thread; the action runs on the render thread.
+        float sensitivity = (float)Sensitivity.Value;
+        // InvertY flips the sign of the vertical step only.
+        float yaw = InvertY.IsChecked == true ? -dy : dy;
+        CameraChange(c =>
         {
             // The step scales with the field of view, so narrow views turn more finely. For
             // example, a 60° FOV with sensitivity 1 gives k = 0.333, which is about 0.05 per click
             // after the 0.15 factor.
-            float k = (float)c.FieldOfView / 180f * (float)Sensitivity.Value;
-            // InvertY flips the sign of the vertical step only.
-            float yaw = InvertY.IsChecked == true ? -dy : dy;
+            float k = (float)c.FieldOfView / 180f * sensitivity;
             // The pivot is the point FocusDistance ahead of the camera, so the focused subject
             // stays in place while the camera orbits.
             Vector3 anchor = c.Position + c.ForwardDirection * (float)c.FocusDistance;
             c.OrbitAround(anchor, new Vector3(dx * k * 0.15f, yaw * k * 0.15f, 0));
         });
+    }
     private void OnUndoButton(object? sender, RoutedEventArgs e) => Undo();
     private void OnRedoButton(object? sender, RoutedEventArgs e) => Redo();
     private async void OnCopyParamsClicked(object? sender, RoutedEventArgs e) => await CopyParamsToClipboard();

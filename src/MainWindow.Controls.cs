@@ -102,22 +102,12 @@ public partial class MainWindow
         if (index < 0 || IteratorList.ItemsSource is not List<string> items)
             return;
 
-        // Replacing an element in place does not notify the list box, so the source is detached
-        // and reattached below to force a redraw.
+        // Replacing an element in place does not notify the list box, so the row's container is
+        // given the new label. Resetting the source would reselect the row, and the list would
+        // bring it into view, scrolling the properties panel back up.
         items[index] = Describe(it);
-        // The flag is raised while the source is reset so that the selection change it causes is
-        // not taken for a user action.
-        _syncingUi = true;
-        try
-        {
-            IteratorList.ItemsSource = null;
-            IteratorList.ItemsSource = items;
-            IteratorList.SelectedIndex = index;
-        }
-        finally
-        {
-            _syncingUi = false;
-        }
+        if (IteratorList.ContainerFromIndex(index) is ContentControl row)
+            row.Content = items[index];
     }
 
     private void RebuildPostFxList(IFS f)

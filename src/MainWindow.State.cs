@@ -22,18 +22,19 @@ public partial class MainWindow
     private void Snapshot()
     {
         if (_restoring || _service.Current is not { } f) return;
-        _history.Push(IfsNodesSerializer.SerializeJsonString(f));
+        _history.Push((IfsNodesSerializer.SerializeJsonString(f), _editedFilePath));
     }
 
     private void Undo() => Restore(_history.Undo);
 
     private void Redo() => Restore(_history.Redo);
 
-    private void Restore(Func<string, string?> step)
+    /// <summary>Loads the state the step gives back, linked to the file it was linked to.</summary>
+    private void Restore(Func<(string State, string? Path), (string State, string? Path)?> step)
     {
-        if (_service.Current is not { } f || step(IfsNodesSerializer.SerializeJsonString(f)) is not { } state) return;
+        if (_service.Current is not { } f || step((IfsNodesSerializer.SerializeJsonString(f), _editedFilePath)) is not { } state) return;
         _restoring = true;
-        try { LoadFractal(IfsNodesSerializer.DeserializeJsonString(state, _service.Transforms, _service.Effects, true), _editedFilePath); }
+        try { LoadFractal(IfsNodesSerializer.DeserializeJsonString(state.State, _service.Transforms, _service.Effects, true), state.Path); }
         finally { _restoring = false; }
     }
 

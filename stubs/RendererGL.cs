@@ -288,7 +288,9 @@ public sealed class RendererGL : IAsyncDisposable
                     break;
             }
             if (!(x is >= -1 and < 1 && y is >= -1 and < 1)) return null;
-            return (int)((y + 1) * 0.5f * _height) * _width + (int)((x + 1) * 0.5f * _width);
+            // Just under 1, the float product can round up to the size itself: that is the last
+            // row or column.
+            return Math.Min((int)((y + 1) * 0.5f * _height), _height - 1) * _width + Math.Min((int)((x + 1) * 0.5f * _width), _width - 1);
         }
     }
 

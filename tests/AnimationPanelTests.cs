@@ -153,8 +153,22 @@ public class AnimationPanelTests
 
         Spinner(window, 1).Value = 4;
         Spinner(window, 2).Value = 24;
-        Find<TextBox>(window.AnimationView).Text = "Glow";
+        var name = Find<TextBox>(window.AnimationView);
+        name.Text = "Glow";
         await TestApp.Until(() => sheet.Channels["Brightness"].Name == "Glow");
+
+        // Keying a parameter again shows its channel and renames none.
+        Find<ComboBox>(window.AnimationView).SelectedItem = "Camera FieldOfView";
+        Click(window.AnimationView, "◆ Key");
+        name.Text = "FOV zoom";
+        await TestApp.Until(() => sheet.Channels["Camera.FieldOfView"].Name == "FOV zoom");
+        Spinner(window, 0).Value = 1;
+        Click(window.AnimationView, "◆ Key");
+        await Task.Delay(100);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal(("FOV zoom", "Camera.FieldOfView"), (name.Text, Find<DopesheetCanvas>(window.AnimationView).SelectedChannel));
+        Assert.Equal(("Glow", "FOV zoom"), (sheet.Channels["Brightness"].Name, sheet.Channels["Camera.FieldOfView"].Name));
+        Click(window.AnimationView, "Remove channel");
         Click(window.AnimationView, "Remove channel");
 
         Assert.Equal((TimeSpan.FromSeconds(4), 24), (sheet.Length, sheet.Fps));

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using IFSEngine.Model;
 using IFSRenderer.AvaloniaShell.Controls;
 using IFSRenderer.Shared;
@@ -10,7 +11,8 @@ namespace IFSRenderer.AvaloniaShell.Tests;
 
 public class EditingIteratorTests
 {
-    private static string Label(MainWindow window, int index) => ((List<string>)window.IteratorList.ItemsSource!)[index];
+    /// <summary>The label the list shows for the row.</summary>
+    private static string Label(MainWindow window, int index) => (string)((ContentControl)window.IteratorList.ContainerFromIndex(index)!).Content!;
 
     [AvaloniaFact]
     public async Task The_iterator_buttons_keys_and_fields_edit_the_selected_iterator()
@@ -37,8 +39,13 @@ public class EditingIteratorTests
         window.BtnFlipOpacity.Press();
         await TestApp.Until(() => window.ItOpacity.Value == 0);
         Assert.Equal(0, core.Opacity);
+        // An edit leaves the panel scrolled where it was.
+        var panel = window.PropertiesPanel.GetLogicalDescendants().OfType<ScrollViewer>().First();
+        var offset = panel.Offset = new Avalonia.Vector(0, 600);
         window.ItWeight.Type(2);
         await TestApp.Until(() => Label(window, 0).EndsWith("(2.00)"));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(offset, panel.Offset);
         window.IteratorNameBox.Text = "Hub";
         await TestApp.Until(() => Label(window, 0).StartsWith("Hub"));
         var swirl = service.Transforms.Single(t => t.Name == "Swirl");

@@ -62,6 +62,28 @@ public class EditingViewTests
     }
 
     [AvaloniaFact]
+    public async Task The_orbit_buttons_turn_the_camera_around_its_focus_and_invert_y_flips_the_vertical_step()
+    {
+        using var service = new RenderService();
+        var window = await TestApp.OpenMainWindow(service);
+        var camera = service.Current!.Camera;
+        Vector3 Focus() => camera.Position + camera.ForwardDirection * (float)camera.FocusDistance;
+        var focus = Focus();
+
+        window.NavLeft.Press();
+        await TestApp.Until(() => camera.Position.X != 0);
+        Assert.True(Near(focus, Focus()));
+        window.NavHome.Press();
+        window.NavUp.Press();
+        await TestApp.Until(() => camera.Position.X == 0 && camera.Position.Y != 0);
+        var up = Math.Sign(camera.Position.Y);
+        window.NavHome.Press();
+        window.InvertY.IsChecked = true;
+        window.NavUp.Press();
+        await TestApp.Until(() => Math.Sign(camera.Position.Y) == -up);
+    }
+
+    [AvaloniaFact]
     public async Task Tone_mapping_edits_keep_the_accumulation_and_quality_edits_restart_it()
     {
         using var service = new RenderService();
@@ -117,6 +139,10 @@ public class EditingViewTests
         var aspect = (double)(window.ExportWidth.Value!.Value / window.ExportHeight.Value!.Value);
         window.ExportWidth.Value = 1000;
         Assert.Equal(Math.Round(1000 / aspect), (double)window.ExportHeight.Value!.Value);
+        // The link takes the chosen preset's ratio.
+        window.ResolutionPresets.SelectedIndex = 5;
+        window.ExportWidth.Value = 540;
+        Assert.Equal(675m, window.ExportHeight.Value);
         window.ResolutionPresets.SelectedIndex = 0;
         Assert.Equal((1280m, 720m), (window.ExportWidth.Value, window.ExportHeight.Value));
         window.FinalRenderMode.IsChecked = true;

@@ -43,6 +43,29 @@ public class FileTests
     }
 
     [AvaloniaFact]
+    public async Task Undo_past_an_open_unlinks_the_file_and_redo_links_it_again()
+    {
+        var path = TempFile("a.ifsjson");
+        File.Copy(TestApp.Template, path);
+        AppSettings.Load().AddRecent(path);
+        using var service = new RenderService();
+        var window = await TestApp.OpenMainWindow(service);
+
+        Shell.Click(window.MenuRandom);
+        Shell.Click(Entry(window.MenuRecent, "a.ifsjson"));
+        await TestApp.Until(() => window.Title == "IFSRenderer — a.ifsjson");
+        window.Key(PhysicalKey.Z, RawInputModifiers.Control);
+        Assert.Equal("IFSRenderer — Random fractal", window.Title);
+        // The headless save picker is dismissed at once, so an unlinked document writes nothing.
+        Shell.Click(window.MenuSave);
+        await Task.Delay(500);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal(File.ReadAllText(TestApp.Template), File.ReadAllText(path));
+        window.Key(PhysicalKey.Y, RawInputModifiers.Control);
+        Assert.Equal("IFSRenderer — a.ifsjson", window.Title);
+    }
+
+    [AvaloniaFact]
     public async Task Save_on_a_template_asks_for_a_file_and_leaves_the_template_alone()
     {
         var before = File.ReadAllText(TestApp.Template);
