@@ -131,7 +131,7 @@ public sealed class AnimationPanel : Grid
     audioLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Foreground = Brushes.Gray };
     audioEnabled = new CheckBox { Content = "On", VerticalAlignment = VerticalAlignment.Center };
     audioChannel = new ComboBox { Width = 96, VerticalAlignment = VerticalAlignment.Center };
-    mutedGain = 1.0;                                  // What an un-muting restores
+    mutedGains = new();                               // What an un-muting restores, per channel
     audioMin = new NumericUpDown { Minimum = 0, Maximum = 20000, Increment = 10, Width = 88, FormatString = "0" };
     audioMax = new NumericUpDown { Minimum = 0, Maximum = 20000, Increment = 10, Width = 88, FormatString = "0" };
     audioGain = new NumericUpDown { Minimum = -100, Maximum = 100, Increment = 0.1m, Width = 84, FormatString = "0.##" };
@@ -396,7 +396,7 @@ public sealed class AnimationPanel : Grid
 
   private CheckBox audioEnabled;
   private ComboBox audioChannel;
-  private double mutedGain;
+  private Dictionary<string, double> mutedGains;
   private NumericUpDown audioMin, audioMax, audioGain;
   private GridSplitter curveSplitter;
   private Grid curvePanes;
@@ -978,13 +978,14 @@ public sealed class AnimationPanel : Grid
     {
       // A mute stores zero in the multiplier, so a remembered gain of zero or less would restore a
       // silent driver; falling back to 1 keeps un-muting audible.
+      var mutedGain = mutedGains.GetValueOrDefault(sheet.SelectedChannel, 1);
       driver.EffectMultiplier = mutedGain <= 0 ? 1 : mutedGain;
     }
     else
     {
       // Remember the live gain before zeroing it, so the next un-mute puts back exactly what was
       // there (for example 2.5 comes back as 2.5, not 1).
-      mutedGain = driver.EffectMultiplier;
+      mutedGains[sheet.SelectedChannel] = driver.EffectMultiplier;
       driver.EffectMultiplier = 0;
     }
     RefreshAudioFields();

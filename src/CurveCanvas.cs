@@ -93,6 +93,7 @@ internal sealed class CurveCanvas : Control
     {
         ClipToBounds = true;
         Focusable = true;
+        _view.Changed += InvalidateVisual;
     }
 
     public void SetDopesheet(Dopesheet sheet)
@@ -142,9 +143,9 @@ internal sealed class CurveCanvas : Control
 
     internal void ApplyAutoFit()
     {
-        // Never refit while a key is being dragged: the mapping would move under the pointer, and
-        // the key would chase its own new position.
-        if (!_autoFit || _dragKey != null)
+        // Never refit while a key or a handle is being dragged: the mapping would move under the
+        // pointer, and the point would chase its own new position.
+        if (!_autoFit || _dragKey != null || _handleKey != null)
         {
             return;
         }

@@ -49,6 +49,7 @@ internal sealed class DopesheetCanvas : Control
     AudioClipSource? _audio;
     float[]? _spectrogram;
     int _spectrogramColumns;
+    double _spectrogramLength;
 
     Keyframe? _dragKey;
     string? _dragChannel;
@@ -71,6 +72,7 @@ internal sealed class DopesheetCanvas : Control
     {
         ClipToBounds = true;
         Focusable = true;
+        _view.Changed += InvalidateVisual;
     }
 
     public void SetDopesheet(Dopesheet sheet)
@@ -197,13 +199,14 @@ internal sealed class DopesheetCanvas : Control
         // A 600px track gives 200 columns; the cap of 400 bounds the cost of the spectrum scans.
         int columns = (int)Math.Min(TrackWidth / 3.0, 400);     // a column every ~3px is plenty at panel size
         if (columns < 4) return;
-        // The cache is rebuilt only when the column count changes or SetAudio clears it; a change
-        // of view span alone does not rebuild it.
-        if (_spectrogram is null || _spectrogramColumns != columns)
+        // The cache is rebuilt only when the column count or the sheet's length changes or SetAudio
+        // clears it; a change of view span alone does not rebuild it.
+        if (_spectrogram is null || _spectrogramColumns != columns || _spectrogramLength != Length)
         {
             // 24 bands is all the dim background layer needs: each keeps the peak of its group
             // of the log-frequency scan. Groups run low→high, as the picture reads.
             _spectrogramColumns = columns;
+            _spectrogramLength = Length;
             _spectrogram = new float[columns * 24];
             for (int c = 0; c < columns; c++)
             {
@@ -224,7 +227,9 @@ internal sealed class DopesheetCanvas : Control
             }
         }
 
-        double workAreaWidth = TrackWidth, colW = workAreaWidth / _spectrogramColumns;
+        // The columns span 0..Length through the view, so they follow its zoom and scroll as the
+        // ruler and the keys do.
+        double x0 = TimeToX(0), colW = (TimeToX(Length) - x0) / _spectrogramColumns;
         for (int c = 0; c < _spectrogramColumns; c++)
         {
             for (int band = 0; band < 24; band++)
@@ -240,7 +245,7 @@ internal sealed class DopesheetCanvas : Control
                 // Bands stack upward from the ruler's bottom edge, so band 0 (lowest frequency)
                 // sits at the bottom.
                 ctx.FillRectangle(brush,
-                    new Rect(LeftPad + c * colW, RulerHeight - (band + 1) * ch, Math.Max(colW, 1), ch));
+                    new Rect(x0 + c * colW, RulerHeight - (band + 1) * ch, Math.Max(colW, 1), ch));
             }
         }
     }

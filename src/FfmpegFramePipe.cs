@@ -123,12 +123,13 @@ internal sealed class FfmpegFramePipe : IDisposable
     }
 
     /// <summary>
-    /// User args may carry their own filter graph, which takes precedence over auto-padding
-    /// (Spec §15.5) — matched as a flag, not a substring, so a user path can't false-positive.
+    /// User args may carry their own video filter graph, which takes precedence over auto-padding
+    /// (Spec §15.5) — matched as a flag, not a substring, so a user path can't false-positive; an
+    /// audio filter leaves the padding in place.
     /// </summary>
     internal static bool HasVideoFilter(string? userArgs)
         => SplitArgs(userArgs ?? "").Any(a =>
-            a is "-vf" or "-filter:v" or "-filter_complex" or "-af" or "-filter:a");
+            a is "-vf" or "-filter:v" or "-filter_complex");
 
     public void Start(int width, int height, int fps)
     {

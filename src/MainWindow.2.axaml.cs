@@ -303,7 +303,7 @@ public partial class MainWindow : Window
         if (_service.Current == null || Clipboard == null)
             return;
         var tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(),
-            ("ifsrenderer-" + _service.Current.Title + ".png").Replace(System.IO.Path.DirectorySeparatorChar, '-'));
+            string.Join('-', ("ifsrenderer-" + _service.Current.Title + ".png").Split(System.IO.Path.GetInvalidFileNameChars())));
         var width = (int)(ExportWidth.Value ?? 1920);
         var height = (int)(ExportHeight.Value ?? 1080);
         var level = (int)QualitySlider.Value;

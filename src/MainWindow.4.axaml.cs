@@ -429,19 +429,21 @@ public partial class MainWindow : Window
         // even if the selection changes in the meantime.
         var it = _selectedIterator;
         if (plugin == it.Transform) return;
-        _service.Post(r =>
+        IteratorName.Text = plugin.Name;
+        // The sliders are rebuilt for the new transform's parameters once the render thread has
+        // switched it. Each slider edit only invalidates the params buffer.
+        PostThenRefresh(r =>
         {
             it.SetTransform(plugin);
             r.InvalidateParamsBuffer();
+        }, () =>
+        {
+            BuildParamSliders(IteratorParams, it.RealParams, it.Vec3Params,
+                () => _service.Post(r => r.InvalidateParamsBuffer()),
+                it.Transform?.RealParams, it.Transform?.Vec3Params, $"[{it.Id}]");
+            RefreshIteratorLabel(it);
+            NodeEditorView.InvalidateVisual();
         });
-        IteratorName.Text = plugin.Name;
-        // The sliders are rebuilt for the new transform's parameters. Each slider edit only
-        // invalidates the params buffer.
-        BuildParamSliders(IteratorParams, it.RealParams, it.Vec3Params,
-            () => _service.Post(r => r.InvalidateParamsBuffer()),
-            it.Transform?.RealParams, it.Transform?.Vec3Params, $"[{it.Id}]");
-        RefreshIteratorLabel(it);
-        NodeEditorView.InvalidateVisual();
     }
 
     private void OnGraphWeightChanged(double v)

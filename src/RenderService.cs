@@ -306,6 +306,8 @@ public sealed class RenderService : IRenderQueue, IDisposable
             // The error has to be stored before the event is set, because StartAsync reads
             // StartupError as soon as the wait returns.
             StartupError = ex;
+            // No loop will run the queue, so later commands are dropped as after a stop.
+            _running = false;
             _started.Set();
             return;
         }
@@ -620,77 +622,82 @@ public sealed class RenderService : IRenderQueue, IDisposable
                 var previousSize = fractal.ImageResolution;
                 var previousLevel = fractal.TargetIterationLevel;
 
-                fractal.ImageResolution = new(width, height);
-                fractal.TargetIterationLevel = targetLevel;
-
-                _renderer!.LoadParams(fractal);
-
-                _renderer.SetHistogramScale(1.0);
-
-                // Blocks the render thread until the level is reached, so other commands and
-                // presents wait the whole time.
-                AccumulateToLevel(
-                    targetLevel,
-                    () => IterationLevel,
-                    _renderer.DispatchCompute,
-                    onLevel);
-
-                _renderer.RenderImage();
-
-                if (path.EndsWith(
-                    ".exr", StringComparison.OrdinalIgnoreCase))
+                try
                 {
-                    // The lambda assigns the result during pumping; by the time the write below
-                    // runs, hdr has been filled.
-                    float[][][] hdr = null!;
+                    fractal.ImageResolution = new(width, height);
+                    fractal.TargetIterationLevel = targetLevel;
 
-                    PumpUntilComplete(
-                        _renderer.ReadHistogramData()
-                        .ContinueWith(
-                            t => hdr = t.Result));
+                    _renderer!.LoadParams(fractal);
 
-                    using var stream = File.Create(path);
+                    _renderer.SetHistogramScale(1.0);
 
-                    OpenEXR.WriteStream(stream, hdr);
-                }
-                else
-                {
-                    int w = _renderer.HistogramWidth;
-                    int h = _renderer.HistogramHeight;
+                    // Blocks the render thread until the level is reached, so other commands and
+                    // presents wait the whole time.
+                    AccumulateToLevel(
+                        targetLevel,
+                        () => IterationLevel,
+                        _renderer.DispatchCompute,
+                        onLevel);
 
-                    var pixels = new byte[w * h * 4];
+                    _renderer.RenderImage();
 
-                    var pin = GCHandle.Alloc(
-                        pixels, GCHandleType.Pinned);
-
-                    try
+                    if (path.EndsWith(
+                        ".exr", StringComparison.OrdinalIgnoreCase))
                     {
+                        // The lambda assigns the result during pumping; by the time the write below
+                        // runs, hdr has been filled.
+                        float[][][] hdr = null!;
+
                         PumpUntilComplete(
-                            _renderer.CopyPixelDataToBitmap(
-                                pin.AddrOfPinnedObject()));
+                            _renderer.ReadHistogramData()
+                            .ContinueWith(
+                                t => hdr = t.Result));
+
+                        using var stream = File.Create(path);
+
+                        OpenEXR.WriteStream(stream, hdr);
                     }
-                    finally
+                    else
                     {
-                        pin.Free();
+                        int w = _renderer.HistogramWidth;
+                        int h = _renderer.HistogramHeight;
+
+                        var pixels = new byte[w * h * 4];
+
+                        var pin = GCHandle.Alloc(
+                            pixels, GCHandleType.Pinned);
+
+                        try
+                        {
+                            PumpUntilComplete(
+                                _renderer.CopyPixelDataToBitmap(
+                                    pin.AddrOfPinnedObject()));
+                        }
+                        finally
+                        {
+                            pin.Free();
+                        }
+
+                        var options = metadata ?? ExportMetadata.Default;
+
+                        IFSRenderer.Shared.PngParams.SavePng(
+                            path, pixels, w, h, fractal,
+                            includeParams: options.IncludeParams,
+                            saveMetadata: options.SaveMetadata,
+                            author: options.Author,
+                            createdUtc: options.CreatedUtc);
                     }
-
-                    var options = metadata ?? ExportMetadata.Default;
-
-                    IFSRenderer.Shared.PngParams.SavePng(
-                        path, pixels, w, h, fractal,
-                        includeParams: options.IncludeParams,
-                        saveMetadata: options.SaveMetadata,
-                        author: options.Author,
-                        createdUtc: options.CreatedUtc);
                 }
+                finally
+                {
+                    // Restore so the preview stays usable, also after a failed export.
+                    fractal.ImageResolution = previousSize;
+                    fractal.TargetIterationLevel = previousLevel;
 
-                // Restore so the preview stays usable.
-                fractal.ImageResolution = previousSize;
-                fractal.TargetIterationLevel = previousLevel;
+                    _renderer!.LoadParams(fractal);
 
-                _renderer.LoadParams(fractal);
-
-                _renderer.SetHistogramScaleToDisplay();
+                    _renderer.SetHistogramScaleToDisplay();
+                }
 
                 tcs.TrySetResult();
             }
@@ -747,107 +754,113 @@ public sealed class RenderService : IRenderQueue, IDisposable
                         fractal.Dopesheet.Length.TotalSeconds * frameRate),
                     1);
 
-                fractal.ImageResolution = new(width, height);
-                fractal.TargetIterationLevel = targetLevel;
-
-                Directory.CreateDirectory(directory);
-
-                for (int frame = 0; frame < frameCount; frame++)
+                try
                 {
-                    // Cancellation is checked only between frames; a frame already accumulating
-                    // runs to its target level.
-                    if (isCancelled())
-                        break;
+                    fractal.ImageResolution = new(width, height);
+                    fractal.TargetIterationLevel = targetLevel;
 
-                    double seconds = frame / (double)frameRate;
+                    Directory.CreateDirectory(directory);
 
-                    fractal.EvaluateAt(
-                        TimeOnly.FromTimeSpan(
-                            TimeSpan.FromSeconds(seconds)));
-
-                    // Each frame gets a different seed, its index, so the noise pattern changes
-                    // from frame to frame.
-                    _renderer!.Seed = (uint)frame;
-
-                    _renderer.LoadParams(fractal);
-
-                    _renderer.SetHistogramScale(1.0);
-
-                    // The level may be animated: each frame is finished at its own.
-                    AccumulateToLevel(
-                        (int)Math.Ceiling(fractal.TargetIterationLevel),
-                        () => IterationLevel,
-                        _renderer.DispatchCompute);
-
-                    _renderer.RenderImage();
-
-                    if (rawExr)
+                    for (int frame = 0; frame < frameCount; frame++)
                     {
-                        // 32-bit float, unscaled histogram data.
+                        // Cancellation is checked only between frames; a frame already accumulating
+                        // runs to its target level.
+                        if (isCancelled())
+                            break;
 
-                        float[][][] hdr = null!;
+                        double seconds = frame / (double)frameRate;
 
-                        PumpUntilComplete(
-                            _renderer.ReadHistogramData()
-                            .ContinueWith(t => hdr = t.Result));
+                        fractal.EvaluateAt(
+                            TimeOnly.FromTimeSpan(
+                                TimeSpan.FromSeconds(seconds)));
 
-                        using var stream = File.Create(
-                            Path.Combine(
-                                directory,
-                                $"frame_{frame:D5}.exr"));
+                        // Each frame gets a different seed, its index, so the noise pattern changes
+                        // from frame to frame.
+                        _renderer!.Seed = (uint)frame;
 
-                        OpenEXR.WriteStream(stream, hdr);
-                    }
-                    else
-                    {
-                        int w = _renderer.HistogramWidth;
-                        int h = _renderer.HistogramHeight;
+                        _renderer.LoadParams(fractal);
 
-                        var pixels = new byte[w * h * 4];
+                        _renderer.SetHistogramScale(1.0);
 
-                        var pin = GCHandle.Alloc(
-                            pixels, GCHandleType.Pinned);
+                        // The level may be animated: each frame is finished at its own.
+                        AccumulateToLevel(
+                            (int)Math.Ceiling(fractal.TargetIterationLevel),
+                            () => IterationLevel,
+                            _renderer.DispatchCompute);
 
-                        try
+                        _renderer.RenderImage();
+
+                        if (rawExr)
                         {
+                            // 32-bit float, unscaled histogram data.
+
+                            float[][][] hdr = null!;
+
                             PumpUntilComplete(
-                                _renderer.CopyPixelDataToBitmap(
-                                    pin.AddrOfPinnedObject()));
-                        }
-                        finally
-                        {
-                            pin.Free();
-                        }
+                                _renderer.ReadHistogramData()
+                                .ContinueWith(t => hdr = t.Result));
 
-                        // Either the sink takes the frame or it
-                        // is written as a PNG file.
+                            using var stream = File.Create(
+                                Path.Combine(
+                                    directory,
+                                    $"frame_{frame:D5}.exr"));
 
-                        if (frameSink != null)
-                        {
-                            frameSink(pixels, w, h);
+                            OpenEXR.WriteStream(stream, hdr);
                         }
                         else
                         {
-                            // No metadata for animation frames.
+                            int w = _renderer.HistogramWidth;
+                            int h = _renderer.HistogramHeight;
 
-                            IFSRenderer.Shared.PngParams.SavePng(
-                                Path.Combine(
-                                    directory,
-                                    $"frame_{frame:D5}.png"),
-                                pixels, w, h, null);
+                            var pixels = new byte[w * h * 4];
+
+                            var pin = GCHandle.Alloc(
+                                pixels, GCHandleType.Pinned);
+
+                            try
+                            {
+                                PumpUntilComplete(
+                                    _renderer.CopyPixelDataToBitmap(
+                                        pin.AddrOfPinnedObject()));
+                            }
+                            finally
+                            {
+                                pin.Free();
+                            }
+
+                            // Either the sink takes the frame or it
+                            // is written as a PNG file.
+
+                            if (frameSink != null)
+                            {
+                                frameSink(pixels, w, h);
+                            }
+                            else
+                            {
+                                // No metadata for animation frames.
+
+                                IFSRenderer.Shared.PngParams.SavePng(
+                                    Path.Combine(
+                                        directory,
+                                        $"frame_{frame:D5}.png"),
+                                    pixels, w, h, null);
+                            }
                         }
+
+                        // Reports frames finished so far, counting from 1.
+                        onProgress?.Invoke(frame + 1, frameCount);
                     }
-
-                    // Reports frames finished so far, counting from 1.
-                    onProgress?.Invoke(frame + 1, frameCount);
                 }
+                finally
+                {
+                    // Restored also after a failed export, so the preview stays usable.
+                    fractal.ImageResolution = previousSize;
+                    fractal.TargetIterationLevel = previousLevel;
 
-                fractal.ImageResolution = previousSize;
-                fractal.TargetIterationLevel = previousLevel;
+                    _renderer!.LoadParams(fractal);
 
-                _renderer!.LoadParams(fractal);
-
-                _renderer.SetHistogramScaleToDisplay();
+                    _renderer.SetHistogramScaleToDisplay();
+                }
 
                 tcs.TrySetResult();
             }
@@ -1063,8 +1076,10 @@ public sealed class RenderService : IRenderQueue, IDisposable
         {
         }
 
-        // Waits at most 3 s; after that the queue is disposed even if the thread is still running.
-        _thread?.Join(3000);
+        // Waits at most 3 s; a thread still busy after that (a long export) keeps its queue, which
+        // it goes on using until it ends.
+        if (_thread?.Join(3000) == false)
+            return;
 
         _queue.Dispose();
         _started.Dispose();

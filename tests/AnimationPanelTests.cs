@@ -113,6 +113,18 @@ public class AnimationPanelTests
         window.MouseUp(OnSheet(3), MouseButton.Left);
         Assert.Equal(3, keys[1].t, 1);
 
+        // A handle dragged past the curve's range stays under the pointer while the view redraws.
+        window.MouseDown(OnCurve(0, 1), MouseButton.Left);
+        window.MouseUp(OnCurve(0, 1), MouseButton.Left);
+        var handle = service.Current.Dopesheet.Channels["Brightness"].ResolveHandles(keys[0]).Right;
+        var (above, value) = (curve.TranslatePoint(new Point(curve.TimeToX(handle.T), 2), window)!.Value, curve.YToValue(2));
+        window.MouseDown(OnCurve(handle.T, handle.Value), MouseButton.Left);
+        window.MouseMove(above);
+        window.CaptureRenderedFrame();
+        window.MouseMove(above);
+        window.MouseUp(above, MouseButton.Left);
+        Assert.Equal(value, keys[0].RightHandleValue, 6);
+
         // Select the first: made Elastic its period shows at once and edits it; made a Constant
         // the fractal holds its value up to the next key.
         window.MouseDown(OnSheet(0), MouseButton.Left);
@@ -210,6 +222,17 @@ public class AnimationPanelTests
 
         Click(window.AnimationView, "Load audio…");
         await TestApp.Until(() => window.AnimationView.AudioPath == tone);
+        // The spectrogram shows on the ruler over the clip's two seconds, and zoomed into the
+        // silent end of the sheet it shows nothing.
+        var sheet = Find<DopesheetCanvas>(window.AnimationView);
+        Assert.True(SpectrogramPixels(window, sheet) > 0);
+        for (int i = 0; i < 4; i++)
+            window.MouseWheel(sheet.TranslatePoint(new Point(sheet.Bounds.Width - 14, 13), window)!.Value, new Vector(0, 1));
+        Assert.Equal(0, SpectrogramPixels(window, sheet));
+        // Cut to a second, the sheet shows the clip up to its end.
+        Spinner(window, 1).Value = 1;
+        Assert.True(SpectrogramPixels(window, sheet, 0.9) > 0);
+        Spinner(window, 1).Value = 10;
         (min.Value, max.Value) = (400, 500);
         Click(window.AnimationView, "Drive channel");
         await TestApp.Until(() => Math.Abs(f.Brightness - (1 + loud)) < 0.01);
@@ -234,5 +257,23 @@ public class AnimationPanelTests
         Click(window.AnimationView, "Unbind");
         await TestApp.Until(() => f.Brightness == 1);
         Assert.Null(f.Dopesheet.Channels["Brightness"].AudioChannelDriver);
+    }
+
+    /// <summary>The coloured pixels on the dopesheet's ruler band from a time on, as the window shows it: only the spectrogram has colour there.</summary>
+    private static int SpectrogramPixels(MainWindow window, DopesheetCanvas sheet, double from = 0)
+    {
+        using var frame = window.CaptureRenderedFrame()!;
+        using var buffer = frame.Lock();
+        var pixels = new byte[buffer.RowBytes * buffer.Size.Height];
+        System.Runtime.InteropServices.Marshal.Copy(buffer.Address, pixels, 0, pixels.Length);
+        var origin = sheet.TranslatePoint(new Point(0, 0), window)!.Value;
+        int count = 0;
+        for (int y = (int)origin.Y; y < origin.Y + 26; y++)
+            for (int x = (int)(origin.X + Math.Max(sheet.View.TimeToX(from, sheet.Bounds.Width), 0)); x < origin.X + sheet.Bounds.Width; x++)
+            {
+                var i = y * buffer.RowBytes + x * 4;
+                if (Math.Max(pixels[i], Math.Max(pixels[i + 1], pixels[i + 2])) - Math.Min(pixels[i], Math.Min(pixels[i + 1], pixels[i + 2])) > 8) count++;
+            }
+        return count;
     }
 }

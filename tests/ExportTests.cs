@@ -61,6 +61,10 @@ public class ExportTests
         Assert.Equal(new System.Drawing.Size(48, 27), back.ImageResolution);
         var text = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(path));
         Assert.Contains("tEXtAuthor\0Tester", text);
+        // An export that fails leaves the fractal at the preview's size and level.
+        var (size, level) = (service.Current.ImageResolution, service.Current.TargetIterationLevel);
+        await Assert.ThrowsAnyAsync<IOException>(() => service.ExportAsync(Path.Combine(TempFile("missing"), "x.png"), 48, 27, 3));
+        Assert.Equal((size, level), (service.Current.ImageResolution, service.Current.TargetIterationLevel));
     }
 
     [Fact]

@@ -96,6 +96,12 @@ public class VideoExportTests
         var (video, still) = (Gray(output), Gray(Path.Combine(frames, "frame_00000.png")));
         var upsideDown = Enumerable.Range(0, still.Length).Select(i => still[(47 - i / 64) * 64 + i % 64]).ToArray();
         Assert.True(Difference(video, still) * 2 < Difference(video, upsideDown));
+        // An odd size is padded to even for H.264, also when the arguments hold an audio filter.
+        using var odd = new FfmpegFramePipe("", FfmpegFramePipe.DefaultArgs + " -af volume=0.5", output, AudioTests.Tone(".wav"), 0.25);
+        odd.Start(63, 47, 8);
+        odd.Write(new byte[63 * 47 * 4]);
+        odd.Write(new byte[63 * 47 * 4]);
+        Assert.Null(odd.Finish());
     }
 
     /// <summary>The first frame of a file as 64x48 grey bytes, top row first.</summary>
