@@ -26,7 +26,6 @@ internal sealed class DopesheetCanvas : Control
     /// </summary>
     const double RulerHeight = 26.0;
     const double RowHeight = 22.0;
-    const double LeftPad = 8.0;            // matches the parameter list's inner margin
     /// <summary>
     /// The hit test allows KeyRadius + 3 px horizontally, an 8px grab reach from the diamond's
     /// centre.
