@@ -12,7 +12,7 @@ using System.Linq;
 namespace IFSRenderer.AvaloniaShell;
 
 /// <summary>
-/// The flyout's timeline (Spec §14.1 "Animation timeline", §8 D6): one row per bound channel
+/// The flyout's timeline: one row per bound channel
 /// with diamond markers at keyframe ticks, a draggable playhead ruler at the top, and the audio
 /// spectrogram behind it. Click a diamond to grab it (its inspector shows alongside), drag it to
 /// move in time, middle-drag empty space to scroll, wheel to zoom; click a row to select
@@ -277,7 +277,7 @@ internal sealed class DopesheetCanvas : Control
             e.Pointer.Capture(this);
             return;
         }
-        // Three zones share one width (Spec §7.2): the ruler band above the rows is the scrub
+        // Three zones share one width: the ruler band above the rows is the scrub
         // track, so left-dragging it sweeps the playhead rather than starting a marquee.
         if (p.Y < RulerHeight)
         {
@@ -356,7 +356,7 @@ internal sealed class DopesheetCanvas : Control
         e.Handled = true;
     }
 
-    /// <summary>Delete removes the selected diamond (Spec §14.1).</summary>
+    /// <summary>Delete removes the selected diamond.</summary>
     public void DeleteSelectedKeyframe()
     {
         if (SelectedKeyframe is null || SelectedChannel is null) return;

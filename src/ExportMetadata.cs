@@ -1,6 +1,6 @@
 namespace IFSRenderer.AvaloniaShell;
 
-/// <summary>Sidecar metadata options (Spec §15.5); checkbox state for the export dialogue.</summary>
+/// <summary>Image metadata options; checkbox state for the export dialogue.</summary>
 public sealed class ExportMetadata
 {
     /// <summary>

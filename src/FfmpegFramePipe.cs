@@ -11,7 +11,7 @@ namespace IFSRenderer.AvaloniaShell;
 
 /// <summary>
 /// Feeds raw BGRA frames to an external ffmpeg process over stdin and, when the export is
-/// animated, muxes in the track the frames were rendered against (Spec §15.5): the render loop
+/// animated, muxes in the track the frames were rendered against: the render loop
 /// rasterises off-screen with the clock pinned to f/fps, so ffmpeg's own output clock lines up
 /// with the audio muxed here from the same time base.
 /// </summary>
@@ -48,8 +48,8 @@ internal sealed class FfmpegFramePipe : IDisposable
     public int FramesWritten { get; private set; }
 
     /// <summary>
-    /// Spec §15.5 resolution order: explicit path → PATH search ("ffmpeg", then "ffmpeg.exe").
-    /// Also the stage's startup check — Resolve(custom path) == null is exactly "not found".
+    /// Resolution order: explicit path → PATH search ("ffmpeg", then "ffmpeg.exe").
+    /// Also the startup check — Resolve(custom path) == null is exactly "not found".
     /// </summary>
     public static string? Resolve(string? configured)
     {
@@ -92,7 +92,7 @@ internal sealed class FfmpegFramePipe : IDisposable
             args.Add(durationSeconds.Value.ToString("0.###", CultureInfo.InvariantCulture));
         }
 
-        // H.264/yuv420p need even dimensions; the padded border is black either way (§15.5).
+        // H.264/yuv420p need even dimensions; the padded border is black either way.
         // Skipped when the user's args carry their own -vf/-filter graph, which takes precedence.
         if ((width % 2 != 0 || height % 2 != 0) && !HasVideoFilter(userArgs))
         {
@@ -108,7 +108,7 @@ internal sealed class FfmpegFramePipe : IDisposable
     }
 
     /// <summary>
-    /// The container the output-filename preview must show for these args (Spec §15.5): ffmpeg
+    /// The container the output-filename preview must show for these args: ffmpeg
     /// picks its muxer from the extension, so a -c:v prores_ks export into an .mp4 name writes an
     /// .mov-coded file behind a .mp4 name that opens nowhere. Also the startup check when the
     /// user's args name a codec the chosen filename would mislabel.
@@ -124,7 +124,7 @@ internal sealed class FfmpegFramePipe : IDisposable
 
     /// <summary>
     /// User args may carry their own video filter graph, which takes precedence over auto-padding
-    /// (Spec §15.5) — matched as a flag, not a substring, so a user path can't false-positive; an
+    /// — matched as a flag, not a substring, so a user path can't false-positive; an
     /// audio filter leaves the padding in place.
     /// </summary>
     internal static bool HasVideoFilter(string? userArgs)
@@ -186,7 +186,7 @@ internal sealed class FfmpegFramePipe : IDisposable
         }
     }
 
-    /// <summary>Closes stdin, flushes ffmpeg, and returns its error output on a non-zero exit (Spec §15.5).</summary>
+    /// <summary>Closes stdin, flushes ffmpeg, and returns its error output on a non-zero exit.</summary>
     public string? Finish()
     {
         if (_process is null) return "The ffmpeg pipe was not started.";
