@@ -589,7 +589,7 @@ public sealed class AnimationPanel : Grid
 
   private async Task ImportChannelsFromCsv()
   {
-    // Reports problems through ImportFailed without touching the dopesheet, so a failed import
+    // Reports problems through ImportReported without touching the dopesheet, so a failed import
     // never half-applies.
     if (ChannelCsvPicker is null || fractal is null) return;
     var path = await ChannelCsvPicker();
@@ -606,12 +606,12 @@ public sealed class AnimationPanel : Grid
     }
     catch (Exception error)
     {
-      ImportFailed?.Invoke($"Could not read {Path.GetFileName(path)}: {error.Message}");
+      ImportReported?.Invoke($"Could not read {Path.GetFileName(path)}: {error.Message}");
       return;
     }
     if (rows.Length < 2)
     {
-      ImportFailed?.Invoke("That CSV has no frame rows.");
+      ImportReported?.Invoke("That CSV has no frame rows.");
       return;
     }
 
@@ -624,7 +624,7 @@ public sealed class AnimationPanel : Grid
       fractal.Dopesheet.Channels.Remove(header);
 
     // Guards the division below against an fps of zero.
-    var fpsCap = Math.Max(fractal.Dopesheet.Fps, 1);
+    var frameRate = Math.Max(fractal.Dopesheet.Fps, 1);
     for (var r = 1; r < rows.Length; r++)
     {
       // Ragged rows are skipped whole rather than shifted, so a short row can never put a value
@@ -633,7 +633,7 @@ public sealed class AnimationPanel : Grid
       // Row 1 is frame 0. Each row after it is one frame later at the dopesheet's fps; at 30 fps,
       // row 31 lands on 1.0 s. The CSV carries no times of its own, so a wrong fps stretches or
       // squeezes the whole import.
-      var at = TimeOnly.FromTimeSpan(TimeSpan.FromSeconds((r - 1.0) / fpsCap));
+      var at = TimeOnly.FromTimeSpan(TimeSpan.FromSeconds((r - 1.0) / frameRate));
       for (var c = 0; c < headers.Length; c++)
       {
         // The invariant culture keeps "0.5" parsing the same on every system locale; cells that
@@ -646,10 +646,10 @@ public sealed class AnimationPanel : Grid
     RefreshChannels();
     Changed?.Invoke();
     var summary = $"{headers.Length} channel(s) imported from {Path.GetFileName(path)}.";
-    ImportFailed?.Invoke(summary);
+    ImportReported?.Invoke(summary);
   }
 
-  public event Action<string>? ImportFailed;
+  public event Action<string>? ImportReported;
 
   private void RefreshChannelName()
   {

@@ -72,7 +72,7 @@ internal sealed class FfmpegFramePipe : IDisposable
         var args = new List<string>
         {
             "-y", "-nostdin",
-            // Input side: exactly the frame layout RenderOffscreen produces.
+            // Input side: exactly the frame layout the frame export produces.
             "-f", "rawvideo", "-pix_fmt", "bgra",
             "-s", $"{width}x{height}", "-framerate", fps.ToString(),
             "-i", "-",

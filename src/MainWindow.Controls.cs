@@ -29,8 +29,8 @@ public partial class MainWindow
         // dictionary, which would invalidate a live enumeration of its key collection.
         foreach (string key in parameters.Keys.ToList())
         {
-            // A key with no entry in the defaults falls back to the zero vector; dft is passed to
-            // each axis but never read inside it.
+            // A key with no entry in the defaults falls back to the zero vector; defaultValue is
+            // passed to each axis but never read inside it.
             Vector3 def = defaults != null && defaults.TryGetValue(key, out Vector3 found) ? found : default;
 
             TextBlock label = new TextBlock { Text = key, FontSize = 13, Foreground = Brushes.Silver };
@@ -39,7 +39,7 @@ public partial class MainWindow
 
             // Builds one labelled NumericUpDown for a single component and wires it so every edit
             // writes that component back and then raises onChanged.
-            void axis(string axisName, double value, double dft, Action<double> set)
+            void axis(string axisName, double value, double defaultValue, Action<double> set)
             {
                 string fmt = "0.####";
                 const decimal lo = -1e6m;
@@ -417,7 +417,7 @@ public partial class MainWindow
         MenuTemplates.ItemsSource = items;
     }
 
-    /// <summary>Rebuilds the recent-files submenu from <see cref="AvaloniaSettings.RecentFiles"/>.</summary>
+    /// <summary>Rebuilds the recent-files submenu from <see cref="AppSettings.RecentFiles"/>.</summary>
     private void RebuildRecentMenu()
     {
         List<MenuItem> items = new List<MenuItem>();

@@ -135,8 +135,8 @@ public partial class MainWindow : Window
         {
             if (pipeToVideo)
             {
-                var out0 = System.IO.Path.Combine(dir, "animation" + FfmpegFramePipe.ExtensionFor(_settings.FfmpegArgs));
-                pipe = new FfmpegFramePipe(_settings.FfmpegPath, _settings.FfmpegArgs, out0, AnimationView.AudioPath, ifs.Dopesheet.Length.TotalSeconds);
+                var outputPath = System.IO.Path.Combine(dir, "animation" + FfmpegFramePipe.ExtensionFor(_settings.FfmpegArgs));
+                pipe = new FfmpegFramePipe(_settings.FfmpegPath, _settings.FfmpegArgs, outputPath, AnimationView.AudioPath, ifs.Dopesheet.Length.TotalSeconds);
                 // The frame rate is at least 1, so a dopesheet with Fps 0 still gives the encoder
                 // a valid rate.
                 pipe.Start(width, height, Math.Max(ifs.Dopesheet.Fps, 1));

@@ -323,7 +323,7 @@ public partial class MainWindow : Window
         // The controls are read here, on the UI thread; the action runs on the render thread.
         float sensitivity = (float)Sensitivity.Value;
         // InvertY flips the sign of the vertical step only.
-        float yaw = InvertY.IsChecked == true ? -dy : dy;
+        float pitch = InvertY.IsChecked == true ? -dy : dy;
         CameraChange(c =>
         {
             // The step scales with the field of view, so narrow views turn more finely. For
@@ -333,7 +333,7 @@ public partial class MainWindow : Window
             // The pivot is the point FocusDistance ahead of the camera, so the focused subject
             // stays in place while the camera orbits.
             Vector3 anchor = c.Position + c.ForwardDirection * (float)c.FocusDistance;
-            c.OrbitAround(anchor, new Vector3(dx * k * 0.15f, yaw * k * 0.15f, 0));
+            c.OrbitAround(anchor, new Vector3(dx * k * 0.15f, pitch * k * 0.15f, 0));
         });
     }
     private void OnUndoButton(object? sender, RoutedEventArgs e) => Undo();

@@ -264,7 +264,7 @@ public partial class MainWindow
         AnimationView.SnapshotRequested = Snapshot;
         AnimationView.AudioFilePicker = PickAudioFile;
         AnimationView.ChannelCsvPicker = PickChannelCsv;
-        AnimationView.ImportFailed += message => StatusText.Text = message;
+        AnimationView.ImportReported += message => StatusText.Text = message;
         // The sliders of the fractal, the camera and the selected iterator show the animated
         // values; the iterator's are only set, as rebuilding them at each frame stalls playback.
         void ShowAnimatedValues(IFS f)

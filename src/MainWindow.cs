@@ -283,7 +283,7 @@ public partial class MainWindow : Window
             }
             using (var fb = _bitmap.Lock())
             {
-                // GetData returns the framebuffer bottom-up; flip rows while copying.
+                // The frame buffer holds the rows bottom-up; flip them while copying.
                 int rowBytes = w * 4;
                 for (int y = 0; y < h; y++)
                 {

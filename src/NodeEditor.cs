@@ -497,8 +497,8 @@ public sealed class NodeEditor : Control
                 if (ReferenceEquals(a, b))
                 {
                     var r = NodeSize(a) * 0.4;
-                    var a2 = LoopbackAngle(a);
-                    var loopEnd = new Point(p1.X + r * System.Math.Cos(a2), p1.Y + r * System.Math.Sin(a2));
+                    var angle = LoopbackAngle(a);
+                    var loopEnd = new Point(p1.X + r * System.Math.Cos(angle), p1.Y + r * System.Math.Sin(angle));
                     // The loop is hit on its outline, within a 10-world-unit band, and not inside
                     // the circle.
                     if (System.Math.Abs(Distance(world, loopEnd) - r) < 10) return (a, b);
