@@ -423,8 +423,8 @@ public partial class MainWindow : Window
             // The dropdowns are refilled only after the reload finishes, so they list the new
             // transforms and effects.
             await _service.ReloadPluginsAsync(AssetPaths.Library, AssetPaths.Transforms);
-            ((ItemsControl)TransformCombo).ItemsSource = _service.Transforms.Select(t => t.Name).ToList();
-            ((ItemsControl)PostFxAddCombo).ItemsSource = _service.Effects.Select(t => t.Name).ToList();
+            TransformCombo.ItemsSource = _service.Transforms.Select(t => t.Name).ToList();
+            PostFxAddCombo.ItemsSource = _service.Effects.Select(t => t.Name).ToList();
             TransformBrowserView.SetTransforms(_service.Transforms);
             // If a document is loaded, rebuild its node rows, post-effect rows, node editor and
             // timeline against the reloaded plugins.

@@ -357,7 +357,7 @@ public partial class MainWindow : Window
             ToolTip = "Syntropy represents the tendency of the system to move towards more structure. High syntropy lets the system iterate deeper before the state resets. Syntropy is the inverse of entropy, which is the chance to reset state in each iteration.",
             DefaultValue = (int)(1.0 / IFS.Default.Entropy),
             MinValue = 10,
-            MaxValue = (int)1e6,
+            MaxValue = 1e6,
             Increment = 10,
             ValueWillChange = Snapshot,
             ValueChanged = v => QualityChange(f => f.Entropy = 1.0 / v),

@@ -645,7 +645,7 @@ public sealed class NodeEditor : Control
         var newHover = nb.HasValue ? _hoverNode : HitNode(world);
         // A hovered node suppresses edge hover, so an edge running under a node is never
         // highlighted at the same time.
-        var newEdge = newHover != null ? (((Iterator From, Iterator To)?)null) : HitEdge(world);
+        var newEdge = newHover != null ? null : HitEdge(world);
         var newButton = nb?.Action;
         // Repaint only when something hovered actually changed, not on every move.
         if (!ReferenceEquals(newEdge?.From, _hoverEdge?.From)

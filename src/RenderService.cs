@@ -245,7 +245,7 @@ public sealed class RenderService : IRenderQueue, IDisposable
                 Directory.GetFiles(
                     postFxDir, "*.ifsfx", SearchOption.AllDirectories)
                 .Select(EffectPlugin.FromFile))
-            : (IReadOnlyList<EffectPlugin>)Array.Empty<EffectPlugin>();
+            : Array.Empty<EffectPlugin>();
 
         Effects = rawFx
             .Where(t => t.IncludeUses.All(
@@ -924,7 +924,7 @@ public sealed class RenderService : IRenderQueue, IDisposable
                 Directory.GetFiles(
                     postFxDir, "*.ifsfx", SearchOption.AllDirectories)
                 .Select(EffectPlugin.FromFile))
-            : (IReadOnlyList<EffectPlugin>)Array.Empty<EffectPlugin>();
+            : Array.Empty<EffectPlugin>();
 
         var effects = rawFx
             .Where(t => t.IncludeUses.All(
