@@ -645,8 +645,7 @@ public sealed class AnimationPanel : Grid
 
     RefreshChannels();
     Changed?.Invoke();
-    var summary = $"{headers.Length} channel(s) imported from {Path.GetFileName(path)}.";
-    ImportReported?.Invoke(summary);
+    ImportReported?.Invoke($"{headers.Length} channel(s) imported from {Path.GetFileName(path)}.");
   }
 
   public event Action<string>? ImportReported;

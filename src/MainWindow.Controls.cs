@@ -407,11 +407,10 @@ public partial class MainWindow
         // in file names become spaces in the titles.
         foreach (string path in Directory.GetFiles(folder, "*.ifsjson").OrderBy(f => f))
         {
-            string captured = path;
             string title = Path.GetFileNameWithoutExtension(path).Replace('_', ' ');
             MenuItem item = new MenuItem { Header = title };
             // Templates are opened without being added to the recent-files list.
-            item.Click += async (_, _) => await OpenPath(captured, addToRecents: false);
+            item.Click += async (_, _) => await OpenPath(path, addToRecents: false);
             items.Add(item);
         }
         MenuTemplates.ItemsSource = items;
@@ -423,11 +422,9 @@ public partial class MainWindow
         List<MenuItem> items = new List<MenuItem>();
         foreach (string path in _settings.RecentFiles)
         {
-            // The path is copied into a local that each click handler captures for its own entry.
-            string captured = path;
             MenuItem item = new MenuItem { Header = Path.GetFileName(path) };
             ToolTip.SetTip(item, path);
-            item.Click += async (_, _) => await OpenPath(captured, addToRecents: true);
+            item.Click += async (_, _) => await OpenPath(path, addToRecents: true);
             items.Add(item);
         }
 

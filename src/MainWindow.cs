@@ -411,10 +411,7 @@ public partial class MainWindow : Window
                 Classes = { "Flat" }
             };
             ToolTip.SetTip(link, a.Link);
-            // The link is copied into a local so each button's handler opens its own author's
-            // link.
-            var url = a.Link;
-            link.Click += (_, _) => Dialogs.OpenUrl(url);
+            link.Click += (_, _) => Dialogs.OpenUrl(a.Link);
             AuthorsList.Children.Add(link);
         }
     }

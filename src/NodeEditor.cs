@@ -726,14 +726,12 @@ public sealed class NodeEditor : Control
 
     /// <summary>
     /// Distance from <paramref name="p"/> to the edge going from
-    /// <paramref name="a"/> to <paramref name="b"/> — measured to the drawn
+    /// <paramref name="p1"/> to <paramref name="p2"/> — measured to the drawn
     /// bezier, not its straight chord (sampled, since there is no
     /// closed-form distance to a bezier).
     /// </summary>
-    private static double DistanceToCurve(Point p, Point a, Point b)
+    private static double DistanceToCurve(Point p, Point p1, Point p2)
     {
-        var p1 = a;
-        var p2 = b;
         double angle = System.Math.Atan2(p2.Y - p1.Y, p2.X - p1.X) + ArrowCurve;
         double cosA = System.Math.Cos(angle), sinA = System.Math.Sin(angle);
         var c1 = new Point((p1.X * 2 + p2.X) / 3 + CurveBow * cosA, (p1.Y * 2 + p2.Y) / 3 + CurveBow * sinA);
