@@ -485,7 +485,7 @@ public sealed class AnimationPanel : Grid
   }
 
   private static TextBlock Caption(string text) =>
-    new() { Text = text, Foreground = new SolidColorBrush(Color.Parse("#9a9aa6")), VerticalAlignment = VerticalAlignment.Center, FontSize = 10 };
+    new() { Text = text, Foreground = new SolidColorBrush(Color.Parse("#9a9aa6")), VerticalAlignment = VerticalAlignment.Center, FontSize = CaptionFontSize };
 
   // Hand-built controls get full-size templates; shrink them to a compact size.
   private static T Compact<T>(T root) where T : Control
@@ -873,7 +873,7 @@ public sealed class AnimationPanel : Grid
       interpolation.SelectedItem = key.InterpolationMode;
       easing.SelectedItem = key.EasingDirection;
       easingPower.Value = ToDecimal(key.EasingPower, 0.1m, 10, 1);
-      keyValue.Value = ToDecimal(key.Value, -1_000_000_000, 1_000_000_000, 0);
+      keyValue.Value = ToDecimal(key.Value, -KeyValueLimit, KeyValueLimit, 0);
       ShowRowsFor(key);
     }
     finally { syncing = false; }

@@ -178,7 +178,7 @@ internal sealed class CurveCanvas : Control
 
     /// <summary>Height the value axis maps onto — the canvas height minus the
     /// top and bottom pads.</summary>
-    private double PlotHeight => Math.Max(Bounds.Height - 28, 1);
+    private double PlotHeight => Math.Max(Bounds.Height - 2 * VerticalPad, 1);
 
     /// <summary>
     /// Floor of MinValueSpan so a view collapsed by zooming never maps every value onto one row.

@@ -274,7 +274,7 @@ public partial class MainWindow : Window
         var encodeArgs = _settings.FfmpegArgs;
         // Blank encoder arguments fall back to H.264 in yuv420p at CRF 18.
         if (string.IsNullOrWhiteSpace(encodeArgs))
-            encodeArgs = "-c:v libx264 -pix_fmt yuv420p -crf 18";
+            encodeArgs = FfmpegFramePipe.DefaultArgs;
         foreach (var a in SplitArgs(encodeArgs))
             psi.ArgumentList.Add(a);
         psi.ArgumentList.Add(outputPath);

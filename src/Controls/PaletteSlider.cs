@@ -169,9 +169,9 @@ public sealed class PaletteSlider : Control
         // The thumb: the sampled color with a 2px dark border (3px on hover or drag),
         // kept fully inside the strip's width.
         var travel = Math.Max(Bounds.Width - ThumbSize, 1.0);
-        // 15 is half of ThumbSize, which matches the inverse mapping in Apply, so a click lands
-        // the thumb's centre under the pointer.
-        var centre = 15.0 + Math.Clamp(ColorIndex, 0.0, 1.0) * travel;
+        // Half a thumb in from the left, which matches the inverse mapping in Apply, so a click
+        // lands the thumb's centre under the pointer.
+        var centre = ThumbSize / 2.0 + Math.Clamp(ColorIndex, 0.0, 1.0) * travel;
         var thumb = new Rect(centre - ThumbSize / 2.0, (Bounds.Height - ThumbSize) / 2.0,
             ThumbSize, ThumbSize);
         var stroke = _hover || _dragging ? StrokeHover : StrokeNormal;
