@@ -37,7 +37,7 @@ public sealed class AnimationPanel : Grid
   private readonly Button playButton;
   private const double ControlFontSize = 11, CaptionFontSize = 10, ControlHeight = 22;
 
-  private IFSEngine.Model.IFS? fractal;
+  private IFS? fractal;
   private AudioClipSource? audio;
   private List<string> channelPaths = [];           // the channel id under each list row
   private bool syncing;
@@ -536,7 +536,7 @@ public sealed class AnimationPanel : Grid
         yield return descendant;
   }
 
-  public void SetFractal(IFSEngine.Model.IFS? fractal)
+  public void SetFractal(IFS? fractal)
   {
     this.fractal = fractal;
     // Drivers read back from an undo step or a file come without a sampler: they sample the loaded clip.
@@ -812,7 +812,7 @@ public sealed class AnimationPanel : Grid
   }
 
   /// <summary>Edits the selected keyframe; <c>syncing</c> guards the handlers below while we fill the boxes.</summary>
-  private void EditKeyframe(Action<IFSEngine.Animation.Keyframe> edit)
+  private void EditKeyframe(Action<Keyframe> edit)
   {
     // Ignored while the fields are being filled, and also when no key is selected.
     if (syncing || sheet.SelectedKeyframe is not { } key) return;
@@ -838,7 +838,7 @@ public sealed class AnimationPanel : Grid
   /// menus for Bezier, the dynamic parameter for Back (overshoot) and Elastic (amplitude), the
   /// period for Elastic, interpolation and power for Legacy, and easing for Legacy and the
   /// eased types.</summary>
-  private void ShowRowsFor(IFSEngine.Animation.Keyframe k)
+  private void ShowRowsFor(Keyframe k)
   {
     var legacy = k.Type == KeyframeType.Legacy;
     // The "transition" types are the eased curves. Legacy, Constant, Linear and Bezier have no

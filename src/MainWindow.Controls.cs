@@ -1,6 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using IFSEngine.Model;
@@ -34,7 +36,7 @@ public partial class MainWindow
             Vector3 def = defaults != null && defaults.TryGetValue(key, out Vector3 found) ? found : default;
 
             TextBlock label = new TextBlock { Text = key, FontSize = 13, Foreground = Brushes.Silver };
-            label.Margin = new global::Avalonia.Thickness(0, 6, 0, 0);
+            label.Margin = new Thickness(0, 6, 0, 0);
             host.Children.Add(label);
 
             // Builds one labelled NumericUpDown for a single component and wires it so every edit
@@ -56,7 +58,7 @@ public partial class MainWindow
                     Minimum = lo,
                     Maximum = hi,
                     Increment = step,
-                    VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center,
                     Value = (decimal)initial
                 };
                 num.Width = 100;
@@ -69,7 +71,7 @@ public partial class MainWindow
                             Text = axisName,
                             Width = 14,
                             Foreground = Brushes.Silver,
-                            VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center
+                            VerticalAlignment = VerticalAlignment.Center
                         },
                         num
                     }
@@ -132,8 +134,8 @@ public partial class MainWindow
         CheckBox enabled = new CheckBox
         {
             IsChecked = layer.Enabled,
-            VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center,
-            Margin = new global::Avalonia.Thickness(0, 0, 4, 0)
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(0, 0, 4, 0)
         };
         enabled.IsCheckedChanged += (_, _) =>
         {
@@ -153,14 +155,14 @@ public partial class MainWindow
         TextBlock title = new TextBlock
         {
             Text = layer.Effect?.Name ?? "effect",
-            VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center
+            VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(title, 1);
 
         // Action buttons reveal themselves when the mouse is over the layer's card.
         StackPanel tools = new StackPanel
         {
-            Orientation = global::Avalonia.Layout.Orientation.Horizontal,
+            Orientation = Orientation.Horizontal,
             IsVisible= false
         };
         Grid.SetColumn(tools, 2);
@@ -189,8 +191,8 @@ public partial class MainWindow
         {
             Header = header,
             Content = parameters,
-            Margin = new global::Avalonia.Thickness(0, 2),
-            HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch
+            Margin = new Thickness(0, 2),
+            HorizontalAlignment = HorizontalAlignment.Stretch
         };
         // The tool buttons are visible only while the pointer is over the card, including its
         // expanded parameter area.
@@ -208,11 +210,11 @@ public partial class MainWindow
             Content = glyph,
             Classes = { "Flat" },
             Background = Brushes.Transparent,
-            BorderThickness = new global::Avalonia.Thickness(0),
-            Padding = new global::Avalonia.Thickness(3, 0),
+            BorderThickness = new Thickness(0),
+            Padding = new Thickness(3, 0),
             MinWidth = 0,
             FontSize = 12,
-            VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center
+            VerticalAlignment = VerticalAlignment.Center
         };
         ToolTip.SetTip(button, tip);
 
@@ -240,7 +242,7 @@ public partial class MainWindow
         {
             Text = plugin?.Name ?? "effect",
             FontSize = 18,
-            FontWeight = Avalonia.Media.FontWeight.Bold,
+            FontWeight = FontWeight.Bold,
             TextWrapping = TextWrapping.Wrap
         });
 
@@ -253,29 +255,29 @@ public partial class MainWindow
                 tagRow.Children.Add(new Border
                 {
                     Background = new SolidColorBrush(Color.Parse("#5a5a5a"), 1),
-                    CornerRadius = new global::Avalonia.CornerRadius(9),
-                    Padding = new global::Avalonia.Thickness(8, 2),
-                    Margin = new global::Avalonia.Thickness(0, 2, 4, 2),
+                    CornerRadius = new CornerRadius(9),
+                    Padding = new Thickness(8, 2),
+                    Margin = new Thickness(0, 2, 4, 2),
                     Child = new TextBlock { Text = tag, FontSize = 11 }
                 });
             }
             panel.Children.Add(tagRow);
         }
 
-        panel.Children.Add(new TextBlock { Text = "Description", FontWeight = Avalonia.Media.FontWeight.Bold, Margin = new global::Avalonia.Thickness(0, 6, 0, 0) });
+        panel.Children.Add(new TextBlock { Text = "Description", FontWeight = FontWeight.Bold, Margin = new Thickness(0, 6, 0, 0) });
         panel.Children.Add(new TextBlock
         {
             Text = string.IsNullOrWhiteSpace(plugin?.Description) ? "—" : plugin.Description,
             TextWrapping = TextWrapping.Wrap,
-            Margin = new global::Avalonia.Thickness(8, 0, 0, 0)
+            Margin = new Thickness(8, 0, 0, 0)
         });
 
-        panel.Children.Add(new TextBlock { Text = "Include uses", FontWeight = Avalonia.Media.FontWeight.Bold, Margin = new global::Avalonia.Thickness(0, 6, 0, 0) });
+        panel.Children.Add(new TextBlock { Text = "Include uses", FontWeight = FontWeight.Bold, Margin = new Thickness(0, 6, 0, 0) });
         panel.Children.Add(new TextBlock
         {
             Text = plugin?.IncludeUses is { Count: > 0 } ? string.Join(", ", plugin.IncludeUses) : "None",
             TextWrapping = TextWrapping.Wrap,
-            Margin = new global::Avalonia.Thickness(8, 0, 0, 0)
+            Margin = new Thickness(8, 0, 0, 0)
         });
 
         if (plugin?.ReferenceUrl != null)
@@ -285,8 +287,8 @@ public partial class MainWindow
                 Content = "ℹ️ Information…",
                 Classes = { "Flat" },
                 Background = Brushes.Transparent,
-                BorderThickness = new global::Avalonia.Thickness(0),
-                HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Left
+                BorderThickness = new Thickness(0),
+                HorizontalAlignment = HorizontalAlignment.Left
             };
             info.Click += (_, _) => Dialogs.OpenUrl(plugin.ReferenceUrl.ToString());
             panel.Children.Add(info);
@@ -297,8 +299,8 @@ public partial class MainWindow
             Content = "✏️ Edit source",
             Classes = { "Flat" },
             Background = Brushes.Transparent,
-            BorderThickness = new global::Avalonia.Thickness(0),
-            HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Left
+            BorderThickness = new Thickness(0),
+            HorizontalAlignment = HorizontalAlignment.Left
         };
         // A layer without a plugin passes a null path to OpenPluginSource.
         source.Click += (_, _) => OpenPluginSource(plugin?.FilePath, "effect");

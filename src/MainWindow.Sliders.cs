@@ -527,7 +527,7 @@ public partial class MainWindow : Window
         // A leading '#' is added, so both "ff8800" and "#ff8800" are accepted.
         if (!hex.StartsWith('#')) hex = "#" + hex;
         // Text that does not parse leaves the colour unchanged, so partial typing is ignored.
-        if (!Avalonia.Media.Color.TryParse(hex, out var c)) return;
+        if (!Color.TryParse(hex, out var c)) return;
         // The sliders are set under the flag so their handlers do not reapply the colour three
         // times; it is applied once afterwards.
         _syncingUi = true;
@@ -541,7 +541,7 @@ public partial class MainWindow : Window
         ApplyBackgroundColour(false);
     }
 
-    private void CameraChange(System.Action<IFSEngine.Model.Camera> change)
+    private void CameraChange(System.Action<Camera> change)
     {
         // Snapshot is taken at slider start (ValueWillChange = Snapshot), not here,
         // so a whole drag makes a single undo entry.
@@ -558,14 +558,14 @@ public partial class MainWindow : Window
         });
     }
 
-    private void PostThenRefresh(System.Action<IFSRenderer.AvaloniaShell.Rendering.IRenderer> mutate, System.Action refresh)
+    private void PostThenRefresh(System.Action<IRenderer> mutate, System.Action refresh)
     {
         _service.Post(r =>
         {
             mutate(r);
             // The refresh is queued on the UI thread only after the mutation has run, so it sees
             // the new state.
-            Avalonia.Threading.Dispatcher.UIThread.Post(refresh);
+            Dispatcher.UIThread.Post(refresh);
         });
     }
 

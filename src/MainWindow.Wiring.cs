@@ -299,7 +299,7 @@ public partial class MainWindow
             // With no channels the UI is refreshed at once. Otherwise it is refreshed only after
             // the render thread has evaluated the current time, so controls show the animated
             // values.
-            if (f.Dopesheet.Channels.Count == 0) { PushStateToUi(f); IFSRenderer.AvaloniaShell.Controls.ValueSlider.NotifyAnimationStateChanged(); return; }
+            if (f.Dopesheet.Channels.Count == 0) { PushStateToUi(f); ValueSlider.NotifyAnimationStateChanged(); return; }
             PostThenRefresh(r =>
             {
                 f.EvaluateAt(TimeOnly.FromTimeSpan(TimeSpan.FromSeconds(AnimationView.CurrentTime)));

@@ -300,7 +300,7 @@ public partial class MainWindow : Window
 
     // ---------- fractal loading / presentation ----------
 
-    private void LoadFractal(IFSEngine.Model.IFS fractal, string? path = null)
+    private void LoadFractal(IFS fractal, string? path = null)
     {
         // The current state is recorded before it is replaced, so Undo can return to the previous
         // fractal.
@@ -340,7 +340,7 @@ public partial class MainWindow : Window
         return new PixelSize(Math.Max(cw, 16), Math.Max(ch, 16));
     }
 
-    private void PushStateToUi(IFSEngine.Model.IFS f)
+    private void PushStateToUi(IFS f)
     {
         // While the flag is set, handlers skip writing slider values back into the fractal, so
         // loading does not register as edits or undo steps.
@@ -379,10 +379,10 @@ public partial class MainWindow : Window
 
     /// <summary>Show who made this design in the right sidebar; a link, when present,
     /// renders as a blue hyperlink opening the default browser.</summary>
-    private void ShowAuthors(IFSEngine.Model.IFS f)
+    private void ShowAuthors(IFS f)
     {
         AuthorsList.Children.Clear();
-        var authors = f?.Authors?.ToList() ?? new List<IFSEngine.Model.Author>();
+        var authors = f?.Authors?.ToList() ?? new List<Author>();
         if (authors.Count == 0)
         {
             AuthorsList.Children.Add(new TextBlock
@@ -418,7 +418,7 @@ public partial class MainWindow : Window
 
     // ---------- iterators ----------
 
-    private void RebuildIteratorList(IFSEngine.Model.IFS f)
+    private void RebuildIteratorList(IFS f)
     {
         // The previous selection is kept by position when still in range; otherwise the first
         // iterator is chosen, or none for an empty list.
