@@ -426,7 +426,7 @@ public partial class MainWindow : Window
     {
         // Paths embed the index at the moment they are built, which is why the sliders are rebuilt
         // whenever the selection changes.
-        string Ip(string prop) => $"Iterators[{_selectedIteratorIndex}].{prop}";
+        string IteratorPath(string prop) => $"Iterators[{_selectedIteratorIndex}].{prop}";
         ItStartWeight.SliderSettings = new ValueSliderSettings
         {
             Label = "Start Weight",
@@ -434,7 +434,7 @@ public partial class MainWindow : Window
             DefaultValue = 1,
             MinValue = 0,
             Increment = 0.01,
-            AnimationPath = Ip("StartWeight"),
+            AnimationPath = IteratorPath("StartWeight"),
             ValueWillChange = Snapshot,
             ValueChanged = v => IteratorChange(i => i.StartWeight = v),
         };
@@ -445,7 +445,7 @@ public partial class MainWindow : Window
             DefaultValue = 1,
             MinValue = 0,
             Increment = 0.01,
-            AnimationPath = Ip("BaseWeight"),
+            AnimationPath = IteratorPath("BaseWeight"),
             ValueWillChange = Snapshot,
             ValueChanged = v => IteratorChange(i => i.BaseWeight = v),
         };
@@ -457,7 +457,7 @@ public partial class MainWindow : Window
             MinValue = -1,
             MaxValue = 1,
             Increment = 0.01,
-            AnimationPath = Ip("Opacity"),
+            AnimationPath = IteratorPath("Opacity"),
             ValueWillChange = Snapshot,
             ValueChanged = v => IteratorChange(i => i.Opacity = v),
         };
@@ -469,7 +469,7 @@ public partial class MainWindow : Window
             MinValue = 0,
             MaxValue = 1,
             Increment = 0.01,
-            AnimationPath = Ip("ColorIndex"),
+            AnimationPath = IteratorPath("ColorIndex"),
             ValueWillChange = Snapshot,
             ValueChanged = v => IteratorChange(i => i.ColorIndex = v),
         };
@@ -479,7 +479,7 @@ public partial class MainWindow : Window
             ToolTip = "The Color Speed controls how fast the color state of the IFS progresses towards this iterator's Color Index. 0 -> no effect on colors. 1 -> Draw with the selected color index immediately.",
             DefaultValue = 0,
             Increment = 0.01,
-            AnimationPath = Ip("ColorSpeed"),
+            AnimationPath = IteratorPath("ColorSpeed"),
             ValueWillChange = Snapshot,
             ValueChanged = v => IteratorChange(i => i.ColorSpeed = v),
         };
@@ -489,7 +489,7 @@ public partial class MainWindow : Window
             ToolTip = "Linearly interpolate between the states before/after the transform. 0 -> The transform has no effect on the position. 1 -> Default.",
             DefaultValue = 1,
             Increment = 0.001,
-            AnimationPath = Ip("Mix"),
+            AnimationPath = IteratorPath("Mix"),
             ValueWillChange = Snapshot,
             ValueChanged = v => IteratorChange(i => i.Mix = v),
         };
@@ -499,7 +499,7 @@ public partial class MainWindow : Window
             ToolTip = "Add up the positions before/after the transform.",
             DefaultValue = 0,
             Increment = 0.001,
-            AnimationPath = Ip("Add"),
+            AnimationPath = IteratorPath("Add"),
             ValueWillChange = Snapshot,
             ValueChanged = v => IteratorChange(i => i.Add = v),
         };

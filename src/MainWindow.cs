@@ -62,7 +62,6 @@ public partial class MainWindow : Window
     private async void OnOpened(object? sender, EventArgs e)
     {
         var library = AssetPaths.Library;
-        var transformsPath = AssetPaths.Transforms;
         if (!AssetPaths.Found)
         {
             OverlayText.Text = "Could not find the plugin library.\n" + AssetPaths.Describe();
@@ -84,7 +83,7 @@ public partial class MainWindow : Window
             OverlayText.Text = "Compiling shaders…";
             // The plugin library and transforms must be loaded before Transforms and Effects are
             // read below.
-            await _service.StartAsync(library, transformsPath);
+            await _service.StartAsync(library, AssetPaths.Transforms);
         }
         catch (Exception ex)
         {
