@@ -223,11 +223,9 @@ public sealed class RenderService : IRenderQueue, IDisposable
 
         IncludeSources = includes.ToList();
 
-        // Path.GetFileName does not return null for a non-null path, so the suppression has no
-        // effect at run time.
         var includeNames = includeFiles
             .Select(Path.GetFileName)
-            .ToList()!;
+            .ToList();
 
         var raw = await Task.WhenAll(Directory
             .GetFiles(transformsDir, "*.ifstf", SearchOption.AllDirectories)
@@ -908,7 +906,7 @@ public sealed class RenderService : IRenderQueue, IDisposable
 
         var includeNames = includeFiles
             .Select(Path.GetFileName)
-            .ToList()!;
+            .ToList();
 
         var raw = await Task.WhenAll(Directory
             .GetFiles(transformsDir, "*.ifstf", SearchOption.AllDirectories)
